@@ -1,7 +1,10 @@
 using System;
 using System.IdentityModel.Tokens.Jwt;
+using System.Runtime.Loader;
 using System.Text;
+using FrontendWebApi.ApiControllers;
 using FrontendWebApi.Jwt;
+using FrontendWebApi.Models;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -19,7 +22,6 @@ using Repository.FrontendRepository.Implement;
 using Repository.FrontendRepository.Interface;
 using Repository.Helper;
 using Repository.Models;
-using Repository.Services.Implement;
 
 namespace FrontendWebApi
 {
@@ -28,6 +30,8 @@ namespace FrontendWebApi
         public Startup(IConfiguration configuration)
         {
             Configuration = configuration;
+            // Autodesk.Forge 1.7.0 參考 RestSharp 106.3.1.0, 改用已安裝的 RestSharp
+            AssemblyLoadContext.Default.Resolving += (context, name) => name.Name == "RestSharp" ? typeof(RestSharp.RestClient).Assembly : null;
 
             dBConfig.MSSqlDBConfig.Server = Configuration.GetValue<string>("DBConfig:MSSqlDBConfig:Server");
             dBConfig.MSSqlDBConfig.Port = Configuration.GetValue<string>("DBConfig:MSSqlDBConfig:Port");
@@ -57,7 +61,10 @@ namespace FrontendWebApi
         {
             services.AddSingleton<JwtHelpers>();
 
-            services.AddControllersWithViews();
+            services.AddControllersWithViews().AddNewtonsoftJson();
+
+            Autodesk.Forge.Client.Configuration.Default.ApiClient = new Autodesk.Forge.Client.ApiClient(Configuration.GetValue<string>("Forge:BaseUrl"));
+            OAuthController.ForgeSettings = Configuration.GetSection("Forge");
 
             services.AddCors(options =>
             {
@@ -92,6 +99,7 @@ namespace FrontendWebApi
             .AddJwtBearer(options =>
             {
                 options.IncludeErrorDetails = true;
+                options.MapInboundClaims = false;
                 options.TokenValidationParameters = new TokenValidationParameters
                 {
                     NameClaimType = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier",

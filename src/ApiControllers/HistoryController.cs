@@ -7,7 +7,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Repository.BackendRepository.Interface;
 using Repository.BaseRepository.Interface;
-using Repository.FrontendRepository.Implementation;
+using Repository.FrontendRepository.Implement;
 using Repository.FrontendRepository.Interface;
 using System;
 using System.Collections.Generic;

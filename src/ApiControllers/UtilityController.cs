@@ -1,6 +1,5 @@
 using Autodesk.Forge;
 using Autodesk.Forge.Model;
-using FrontendWebApi.Library;
 using FrontendWebApi.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;

@@ -8,11 +8,6 @@ using System.Text;
 
 namespace FrontendWebApi.Jwt
 {
-    public interface IJwtHelpers
-    {
-        TnToken GenerateToken(JwtLogin login);
-    }
-
     public class JwtHelpers : IJwtHelpers
     {
         private readonly IConfiguration _configuration;

@@ -8,6 +8,8 @@ namespace FrontendWebApi.Models
     /// </summary>
     public class ErrorCode
     {
+        public string Code { get; set; }
+
         /// <summary>
         /// Unknown codes return a fixed fallback message rather than throwing; a null code makes
         /// ContainsKey throw ArgumentNullException.

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using static FrontendWebApi.Controllers._2DFloorController;
-using static FrontendWebApi.Controllers._3DFloorController;
 
 namespace FrontendWebApi.Models
 {

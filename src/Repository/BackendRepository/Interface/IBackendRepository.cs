@@ -1,0 +1,8 @@
+using Repository.BaseRepository.Interface;
+
+namespace Repository.BackendRepository.Interface
+{
+    public interface IBackendRepository : IBaseRepository
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Stubs
+{
+    public static class ForgeStub
+    {
+        public static void MapForge(this WebApplication app)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Stubs
+{
+    public static class ObixStub
+    {
+        public static void MapObix(this WebApplication app)
+        {
+        }
+    }
+}

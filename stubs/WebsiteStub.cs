@@ -1,0 +1,9 @@
+namespace Stubs
+{
+    public static class WebsiteStub
+    {
+        public static void MapWebsite(this WebApplication app)
+        {
+        }
+    }
+}
