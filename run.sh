@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # ./run.sh setup   installs the Debian packages the program needs (root)
-# ./run.sh test    builds and runs the tests against MariaDB (a fresh taipei_dome from the schema)
+# ./run.sh test    builds and runs the tests against MariaDB (a fresh taipei_dome from the schema); more arguments go to dotnet test
 # ./run.sh start   starts MariaDB, the stand-ins (stubs/) on 127.0.0.1:5100 and the program on 127.0.0.1:5000
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -49,7 +49,7 @@ case "${1:-}" in
     load_schema
     dotnet build tests -v q --nologo
     put_font tests/bin/Debug/net10.0
-    dotnet test tests --no-build --nologo
+    dotnet test tests --no-build --nologo "${@:2}"
     ;;
   start)
     start_db
