@@ -244,6 +244,7 @@ namespace FrontendWebApi.ApiControllers
                             { "@recipient_email", post.Email},
                             { "@message_content", message_content}
                         };
+                    await backendRepository.AddOneByCustomTable(ptvg2, "message");
 
                     #endregion
 
