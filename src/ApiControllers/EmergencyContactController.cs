@@ -100,7 +100,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var emergencyContact = await backendRepository.GetAllAsync<EmergencyContactTable>(@"
-                    select  v.system_key groupingName,va.system_key departmentName,* from emergency_member em left join variable v on em.grouping = v.id
+                    select  v.system_key groupingName,va.system_key departmentName,em.* from emergency_member em left join variable v on em.grouping = v.id
                     left join (select * from variable vs where vs.system_type = 'department' and vs.deleted = 0) va on va.system_value = em.department
                     where em.grouping in @groupinglist and em.deleted = 0",
                      new
@@ -138,7 +138,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var emergencyContact = await backendRepository.GetAllAsync<EmergencyContactTable>(@"
-                    select  v.system_key groupingName,va.system_key departmentName,* from emergency_member em left join variable v on em.grouping = v.id
+                    select  v.system_key groupingName,va.system_key departmentName,em.* from emergency_member em left join variable v on em.grouping = v.id
                     left join (select * from variable vs where vs.system_type = 'department' and vs.deleted = 0) va on va.system_value = em.department
                     where em.grouping in @groupinglist and em.deleted = 0",
                      new
@@ -201,6 +201,7 @@ namespace FrontendWebApi.ApiControllers
                 byte[] fileBytes = fileStream.ToArray();
                 fileStream.Position = 0;
 
+                Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "Excel"));
                 string path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "Excel", "緊急應變_聯絡清單_" + datetime + ".pdf");
                 FileStream target = new FileStream(path, FileMode.Create, FileAccess.Write);
                 fileStream.WriteTo(target);
@@ -290,7 +291,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var emergencyContact = await backendRepository.GetAllAsync<EmergencyContactTable>(@"
-                    select  v.system_key groupingName,va.system_key departmentName,* from emergency_member em left join variable v on em.grouping = v.id
+                    select  v.system_key groupingName,va.system_key departmentName,em.* from emergency_member em left join variable v on em.grouping = v.id
                     left join (select * from variable vs where vs.system_type = 'department' and vs.deleted = 0) va on va.system_value = em.department
                     where em.grouping in @groupinglist and em.deleted = 0",
                      new

@@ -253,7 +253,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var sql = $@"
-                    select v.system_key big_setting_name,* from emergency_setting es left join variable v on es.big_setting = v.id
+                    select v.system_key big_setting_name,es.* from emergency_setting es left join variable v on es.big_setting = v.id
                     where es.big_setting = {selectsetting} and es.deleted = 0 order by es.priority";
                 var tables = await backendRepository.GetAllAsync<EmergencySettingTable>(sql);
                 values = tables;
@@ -284,7 +284,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var Emergency_Setting_tables = await backendRepository.GetOneAsync<EmergencyitemWithguid>(@"
-                    select v.system_key big_setting_name,* from emergency_setting es left join variable v on es.big_setting = v.id
+                    select v.system_key big_setting_name,es.* from emergency_setting es left join variable v on es.big_setting = v.id
                     where es.emergency_guid = @emergency_guid", new { emergency_guid = post.emergency_guid });
                 if (post.make_item == 1)
                 {
@@ -443,7 +443,7 @@ namespace FrontendWebApi.ApiControllers
             try
             {
                 var values = await backendRepository.GetAllAsync<EmergencyContactTable>(@"
-                    select  v.system_key groupingName,va.system_key departmentName,* from emergency_member em left join variable v on em.grouping = v.id
+                    select  v.system_key groupingName,va.system_key departmentName,em.* from emergency_member em left join variable v on em.grouping = v.id
                     left join (select * from variable vs where vs.system_type = 'department' and vs.deleted = 0) va on va.system_value = em.department
                     where em.grouping in @groupinglist and em.deleted = 0", new { groupinglist = selectgroupidlist });
                 emergencyContactTable = values;
