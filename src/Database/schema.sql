@@ -17,7 +17,7 @@ USE taipei_dome;
 CREATE TABLE userinfo (
     userinfo_guid VARCHAR(36) NOT NULL PRIMARY KEY,
     account VARCHAR(255) NULL,
-    password VARCHAR(255) NULL,
+    password VARCHAR(255) COLLATE utf8mb4_bin NULL,
     full_name VARCHAR(255) NULL,
     email VARCHAR(255) NULL,
     phone VARCHAR(255) NULL,
