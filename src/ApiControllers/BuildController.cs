@@ -41,25 +41,25 @@ namespace FrontendWebApi.ApiControllers
                 var sql_Building = @"
                             SELECT
                             (
-		                        SELECT TOP(1) w.get_value
+		                        SELECT w.get_value
 		                        FROM api_weateher w
-		                        WHERE w.weather_type = 'Wx' AND @DateNow BETWEEN w.start_time AND w.end_time ORDER BY created_at DESC
+		                        WHERE w.weather_type = 'Wx' AND @DateNow BETWEEN w.start_time AND w.end_time ORDER BY created_at DESC LIMIT 1
 	                        ) AS WxText,
 	                        (
-		                        SELECT TOP(1) wd.WeatherKey
+		                        SELECT wd.WeatherKey
 		                        FROM api_weateher w
 		                        LEFT JOIN weather_description wd ON w.get_value = wd.WeatherValue
-		                        WHERE w.weather_type = 'WxV' AND @DateNow BETWEEN w.start_time AND w.end_time ORDER BY created_at DESC
+		                        WHERE w.weather_type = 'WxV' AND @DateNow BETWEEN w.start_time AND w.end_time ORDER BY created_at DESC LIMIT 1
 	                        ) AS Wx,
 	                        (
-		                        SELECT TOP(1) w.get_value
+		                        SELECT w.get_value
 		                        FROM api_weateher w
-		                        WHERE w.weather_type = 'T' AND @DateNow < w.start_time
+		                        WHERE w.weather_type = 'T' AND @DateNow < w.start_time LIMIT 1
 	                        ) AS Temp,
 	                        (
-		                        SELECT TOP(1) w.get_value
+		                        SELECT w.get_value
 		                        FROM api_weateher w
-		                        WHERE w.weather_type = 'RH' AND @DateNow < w.start_time
+		                        WHERE w.weather_type = 'RH' AND @DateNow < w.start_time LIMIT 1
 	                        ) AS RH
                         ";
                 string nowDateFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:00");

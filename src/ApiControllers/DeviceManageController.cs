@@ -646,7 +646,7 @@ namespace FrontendWebApi.ApiControllers
                                   SELECT a.* ,from_unixtime(a.timestamp/1000,'%Y-%m-%d %H:%i:%s') alarm_timestamp,  errmsg device_point,  
                                   substring( errmsg, 1, 
                                         LENGTH(errmsg) - 
-                                        LENGTH(SUBSTRING_INDEX(errmsg, '_', -1) -1) -- 最後一段的長度
+                                        LENGTH(SUBSTRING_INDEX(errmsg, '_', -1)) -- 最後一段的長度
                                         -1 -- 減掉最後的 _ ex:D3_B_B1F_CO_
                                        ) device_tag
                                   FROM alarmorion_orionalarmrecord a 
