@@ -265,14 +265,14 @@ namespace FrontendWebApi.ApiControllers
             {
                 var tagParams = new { building_tag = get.building_tag, main_system_tag = get.main_system_tag, sub_system_tag = get.sub_system_tag };
 
-                var sub_system = await backendRepository.GetOneAsync<BuildMenuSql>(@"select ss.full_name subfull_name,me.* from building_menu me
+                var sub_system = await backendRepository.GetOneAsync<BuildMenuSql>(@"select ss.full_name subfull_name,ss.priority subpriority,me.* from building_menu me
                 left join sub_system ss on ss.sub_system_tag = me.sub_system_tag
                 where me.building_tag = @building_tag and me.main_system_tag = @main_system_tag and me.sub_system_tag = @sub_system_tag order by ss.priority", tagParams);
 
 
                 List<Floor> Floors = new List<Floor>();
                 var result = await backendRepository.GetAllAsync<Floorsql>(@"
-                select * from (select * from sub_system_floor ssf where ssf.deleted = 0 and ssf.status = 0 and ssf.building_tag = @building_tag and ssf.main_system_guid = @main_system_tag and ssf.sub_system_tag = @sub_system_tag) a
+                select * from (select * from sub_system_floor ssf where ssf.deleted = 0 and ssf.status = 0 and ssf.building_tag = @building_tag and ssf.main_system_tag = @main_system_tag and ssf.sub_system_tag = @sub_system_tag) a
                 left join floor on floor.floor_guid = a.floor_guid order by floor.priority", tagParams);
 
                 var Sub_System = new Sub_system()
