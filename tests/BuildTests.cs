@@ -120,7 +120,7 @@ namespace FrontendWebApi.Tests
             var onFloor = ((JArray)devices["data"]).Single();
             Assert.Equal(w.F1, (string)onFloor["floor_guid"]);
             var device = onFloor["device"].Single();
-            Assert.Equal((w.DevNo, "dev?n=" + w.DevNo, "meter.png"), ((string)device["device_number"], (string)device["deviceURL"], (string)device["device_image"]));
+            Assert.Equal((w.DevNo, w.F1, "dev?n=" + w.DevNo, "meter.png"), ((string)device["device_number"], (string)device["floor_guid"], (string)device["deviceURL"], (string)device["device_image"]));
             Assert.Equal(w.Node, (string)device["device_nodes"].Single()["device_node_guid"]);
             Assert.Equal("V", (string)device["deviceItems"].Single()["points"]);
 
