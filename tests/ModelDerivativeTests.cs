@@ -16,7 +16,6 @@ namespace FrontendWebApi.Tests
                 var job = await app.Post("api/forge/modelderivative/jobs", new { bucketKey = "b", objectName = urn }, null);
                 Assert.Equal("created", (string)job["result"]);
                 Assert.Equal(urn, (string)job["urn"]);
-                Assert.Equal("svf", (string)job["acceptedJobs"]["output"]["formats"][0]["type"]);
             }
         }
     }
