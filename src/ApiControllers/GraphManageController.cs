@@ -71,7 +71,7 @@ namespace FrontendWebApi.ApiControllers
                 variable.Add("@system_key", gv.system_key);
                 variable.Add("@system_parent_id", gv.system_parent_id);
                 variable.Add("@system_remark", "圖資管理-" + gv.system_key);
-                variable.Add("@system_priority", int.Parse(priority) + 1);
+                variable.Add("@system_priority", int.Parse(priority ?? "0") + 1);
                 variable.Add("@created_by", this.myUser.userinfo_guid);
                 variable.Add("@created_at", DateTime.Now);
 
@@ -174,7 +174,7 @@ namespace FrontendWebApi.ApiControllers
                     string sql = @"SELECT gm.*
                                     FROM graph_manage gm
                                     JOIN variable v1 ON v1.id = @layer_id and v1.system_type = @graph_manage_layer and v1.deleted = 0
-                                    WHERE gm.deleted = 0
+                                    WHERE gm.deleted = 0 and gm.layer_id = @layer_id
                                             AND (gm.code like @keyWord OR gm.name like @keyWord OR gm.oriOrgName like @keyWord OR gm.donOrgName like @keyWord)
                                     ORDER BY gm.priority, gm.created_at desc";
 
@@ -212,7 +212,7 @@ namespace FrontendWebApi.ApiControllers
             GraphList gl = new GraphList();
             try
             {
-                string sql = @"SELECT *
+                string sql = @"SELECT gm.*
                                     FROM graph_manage gm
                                     JOIN variable v1 ON convert(v1.id, nchar) = gm.layer_id and v1.system_type = @graph_manage_layer and v1.deleted = 0
                                     WHERE gm.id = @id AND gm.deleted = 0

@@ -337,7 +337,7 @@ namespace FrontendWebApi.ApiControllers
                         string queryString = @"select opr.*, concat(d.device_floor_tag, ' ', d.device_last_name, ' ', d.device_serial_tag) as device_name, ui.full_name as user_full_name
                                        from operation_record opr
                                        left join device d on opr.fix_do_code = d.device_number and d.deleted = 0 and d.device_area_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 1)
-			                                           and d.device_building_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 2) and d.device_floor_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 5)
+			                                           and d.device_building_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 2), '_', -1) and d.device_floor_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 5), '_', -1)
 			                                           and d.device_system_tag = opr.device_system_category_layer2 and d.device_name_tag = opr.device_system_category_layer3
                                        left join userinfo ui on opr.work_person_id = ui.userinfo_guid
                                        where opr.deleted = 0 and opr.work_type = 1;";
@@ -472,7 +472,7 @@ namespace FrontendWebApi.ApiControllers
                         string queryString = @"select opr.*, concat(d.device_floor_tag, ' ', d.device_last_name, ' ', d.device_serial_tag) as device_name, ui.full_name as user_full_name
                                        from operation_record opr
                                        left join device d on opr.fix_do_code = d.device_number and d.deleted = 0 and d.device_area_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 1)
-			                                        and d.device_building_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 2) and d.device_floor_tag = SUBSTRING_INDEX(opr.fix_do_code, '_', 5)
+			                                        and d.device_building_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 2), '_', -1) and d.device_floor_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 5), '_', -1)
 			                                        and d.device_system_tag = opr.device_system_category_layer2 and d.device_name_tag = opr.device_system_category_layer3
                                        left join userinfo ui on opr.work_person_id = ui.userinfo_guid
                                        where opr.deleted = 0 and opr.work_type = 2";
@@ -1002,7 +1002,7 @@ namespace FrontendWebApi.ApiControllers
                                 { "@deleted", 0 },
                                 { "@record_id", getor },
                                 { "@ori_file_name", orf.ori_file_name },
-                                { "@save_file_name", pictureguid },
+                                { "@save_file_name", pictureguid + "." + orf.ori_file_name.Split('.')[1] },
                                 { "@created_by", myUser.userinfo_guid },
                                 { "@created_at", DateTime.Now }
                             };
@@ -1074,7 +1074,7 @@ namespace FrontendWebApi.ApiControllers
                                     { "@deleted", 0 },
                                     { "@record_id", or.id },
                                     { "@ori_file_name", orf.ori_file_name },
-                                    { "@save_file_name", pictureguid },
+                                    { "@save_file_name", pictureguid + "." + orf.ori_file_name.Split('.')[1] },
                                     { "@created_by", myUser.userinfo_guid },
                                     { "@created_at", DateTime.Now }
                                 };
