@@ -21,10 +21,10 @@ namespace FrontendWebApi.Tests
             await AppFixture.Execute(@"INSERT INTO variable (system_type, system_key, system_value, system_priority, deleted) VALUES ('device_system_category_layer2', @k, @Sys, 1, 0);
                 INSERT INTO variable (system_type, system_key, system_value, system_parent_id, system_priority, deleted) VALUES ('device_system_category_layer3', @k2, @Sub, LAST_INSERT_ID(), 1, 0);
                 INSERT INTO variable (system_type, system_key, system_value, deleted) VALUES ('area', @k3, @Area, 0);
-                INSERT INTO building (building_tag, full_name, area_tag, deleted) VALUES (@Bui, @k4, @Area, 0);
-                INSERT INTO floor (full_name, building_tag, deleted) VALUES ('1F', @Bui, 0);
-                INSERT INTO device (device_number, full_name, device_area_tag, device_building_tag, device_floor_tag, device_system_tag, device_name_tag, device_last_name, device_serial_tag, deleted)
-                    VALUES (@Device, '燈具', @Area, @Bui, '1F', @Sys, @Sub, '燈', '001', 0);",
+                INSERT INTO building (building_guid, building_tag, full_name, area_tag, deleted) VALUES (UUID(), @Bui, @k4, @Area, 0);
+                INSERT INTO floor (floor_guid, full_name, building_tag, deleted) VALUES (UUID(), '1F', @Bui, 0);
+                INSERT INTO device (device_guid, device_number, full_name, device_area_tag, device_building_tag, device_floor_tag, device_system_tag, device_name_tag, device_last_name, device_serial_tag, deleted)
+                    VALUES (UUID(), @Device, '燈具', @Area, @Bui, '1F', @Sys, @Sub, '燈', '001', 0);",
                 new { t.Sys, t.Sub, t.Area, t.Bui, t.Device, k = "系統" + u, k2 = "子系統" + u, k3 = "區域" + u, k4 = "大樓" + u });
             return t;
         }
@@ -57,7 +57,7 @@ namespace FrontendWebApi.Tests
         public async Task PickersAnswerSystemsAreasBuildingsFloorsAndDevices()
         {
             var t = await Seed();
-            Assert.Contains(await app.Post("Operation/MaiSysList", new { }) is var m ? m["data"] : null, v => (string)v["system_value"] == t.Sys);
+            Assert.Contains((await app.Post("Operation/MaiSysList", new { }))["data"], v => (string)v["system_value"] == t.Sys);
             var sub = await app.Post("Operation/SubSysList", new { main_system_tag = new[] { t.Sys } });
             Assert.Equal(t.Sub, (string)Assert.Single(sub["data"])["system_value"]);
             Assert.Contains((await app.Post("Operation/AreaList", new { }))["data"], a => (string)a["device_area_tag"] == t.Area && (string)a["area_name"] == "區域" + t.U);
@@ -111,7 +111,7 @@ namespace FrontendWebApi.Tests
             var id = (int)rec["id"];
             Assert.Equal("修改成功", (string)(await app.Send("Operation/SavOpeRecord", Form(new()
             {
-                ["id"] = id.ToString(), ["status"] = "1", ["location"] = "新位置" + t.U, ["fix_do_code"] = t.Device,
+                ["id"] = id.ToString(), ["work_type"] = "1", ["status"] = "1", ["location"] = "新位置" + t.U, ["fix_do_code"] = t.Device,
                 ["lorf[0].id"] = (string)photo["id"], ["lorf[0].ori_file_name"] = "p.png", ["lorf[0].save_file_name"] = (string)photo["save_file_name"],
                 ["lorf[1].ori_file_name"] = "q.png",
             }, ("lorf[1].file", "q.png", png))))["data"]);

@@ -701,7 +701,7 @@ namespace FrontendWebApi.ApiControllers
                                 left join variable v1 on ofi.device_system_category_layer2 = v1.system_value and v1.system_type = @main_system_type and v1.deleted = 0 and ofi.device_system_category_layer2 = v1.system_value
                                 left join variable v2 on v1.id = v2.system_parent_id and ofi.device_system_category_layer3 = v2.system_value and v2.deleted = 0
                                 where ofi.deleted = 0 and ofi.id = @id";
-                operation_firm = await backendRepository.GetOneAsync<Operation_Firm>(queryString, new { ofl.id });
+                operation_firm = await backendRepository.GetOneAsync<Operation_Firm>(queryString, new { ofl.id, main_system_type });
                 apiResult.Code = "0000";
                 apiResult.Data = operation_firm;
             }

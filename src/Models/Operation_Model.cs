@@ -56,7 +56,7 @@ namespace FrontendWebApi.Models
                     dict.Add(2,"維修");
                 };
 
-                return dict[this.work_type];
+                return dict.GetValueOrDefault(this.work_type);
             }
         }
 
