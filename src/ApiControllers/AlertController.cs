@@ -154,6 +154,10 @@ namespace FrontendWebApi.ApiControllers
                         {
                             cell.SetCellValue(alert.uuid); //填入內容
                         }
+                        if (j == 2)
+                        {
+                            cell.SetCellValue(alert.Created_at); //填入內容
+                        }
                         if (j == 3)
                         {
                             cell.SetCellValue(alert.alarmClass); //填入內容

@@ -40,9 +40,12 @@ namespace FrontendWebApi.ApiControllers
 
             try
             {
-                string strSql = "select ";
+                string strSql = @"select count(case when status in (1, 3) then 1 end) DoneCnt, count(case when status in (0, 2) then 1 end) NotDoneCnt,
+                                    count(nullif(work_person_id, '')) DispatchCnt, count(*) - count(nullif(work_person_id, '')) NotDispatchCnt
+                                  from operation_record where deleted = 0";
+                data.Data = await backendRepository.GetOneAsync<WorkOrderGraph>(strSql);
 
-                // "0000" is the success code this controller uses; this endpoint returns no Data.
+                // "0000" is the success code this controller uses.
                 data.Code = "0000";
             }
             catch (Exception e)

@@ -131,15 +131,21 @@ namespace FrontendWebApi.ApiControllers
                     sheet.SetColumnWidth(1, 7680);
                     sheet.SetColumnWidth(2, 7680);
 
+                    sheet.SetColumnWidth(3, 7680);
+
                     ICell cell = headerRow.CreateCell(0);
-                    cell.SetCellValue("設備名稱");
+                    cell.SetCellValue("類別");
                     cell.CellStyle = titleStyle;
 
                     cell = headerRow.CreateCell(1);
-                    cell.SetCellValue("數值");
+                    cell.SetCellValue("設備名稱");
                     cell.CellStyle = titleStyle;
 
                     cell = headerRow.CreateCell(2);
+                    cell.SetCellValue("數值");
+                    cell.CellStyle = titleStyle;
+
+                    cell = headerRow.CreateCell(3);
                     cell.SetCellValue("記錄時間");
                     cell.CellStyle = titleStyle;
 
@@ -150,7 +156,7 @@ namespace FrontendWebApi.ApiControllers
                             aa++;
                             headerRow = sheet.CreateRow(aa);
 
-                            for (int i = 0; i < 3; i++)
+                            for (int i = 0; i < 4; i++)
                             {
                                 cell = headerRow.CreateCell(i);
                                 if (i == 0)
@@ -871,9 +877,9 @@ namespace FrontendWebApi.ApiControllers
 
                 //取得系統
                 var mssql = $@"SELECT
-                                            ms.main_system_guid,
+                                            ms.main_system_guid AS main_system_tag,
                                             ms.full_name AS main_name,
-                                            ss.sub_system_guid,
+                                            ss.sub_system_guid AS sub_system_tag,
                                             ss.full_name AS sub_name
                                         FROM sub_system ss
                                         JOIN main_system ms ON ms.deleted = 0 AND ss.main_system_guid = ms.main_system_guid
@@ -1048,7 +1054,7 @@ namespace FrontendWebApi.ApiControllers
                             var list = objs["obj"]["list"];
                             if (list != null && list["obj"].HasValues)
                             {
-                                foreach (JToken t in list["obj"])
+                                foreach (JToken t in list["obj"] as JArray ?? new JArray(list["obj"]))
                                 {
                                     HistoryRawData hrd = new HistoryRawData();
 
