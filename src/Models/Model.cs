@@ -101,6 +101,7 @@ namespace FrontendWebApi.Models
             }
         }
         public string created_at { get { return timestamp.ToString(); } set { } }
+        [Newtonsoft.Json.JsonProperty("Created_at")] // camelCase would give it created_at's name
         public string Created_at { get { return Convert.ToDateTime(created_at).ToString("yyyy-MM-dd HH:mm:ss"); } set { created_at = value; } }
     }
     public class FindFormId
