@@ -26,8 +26,8 @@ namespace FrontendWebApi.Tests
             await AppFixture.Execute(@"
                 INSERT INTO building (building_guid, building_tag, full_name) VALUES (@Building, @Tag, CONCAT('棟', @Tag));
                 INSERT INTO floor (floor_guid, building_guid, full_name) VALUES (@Floor, @Building, 'B1F');
-                INSERT INTO main_system (main_system_guid, full_name) VALUES (@Main, '機電');
-                INSERT INTO sub_system (sub_system_guid, main_system_guid, full_name) VALUES (@Sub, @Main, '泵浦');
+                INSERT INTO main_system (main_system_guid, main_system_tag, full_name) VALUES (@Main, CONCAT('M', @Main), '機電');
+                INSERT INTO sub_system (sub_system_guid, main_system_guid, sub_system_tag, full_name) VALUES (@Sub, @Main, CONCAT('S', @Sub), '泵浦');
                 INSERT INTO device (device_guid, building_guid, main_system_guid, sub_system_guid, floor_guid, device_number, full_name,
                     device_system_tag, device_name_tag, device_serial_tag) VALUES (@Device, @Building, @Main, @Sub, @Floor, @Number, CONCAT('設備 ', @Number), @sys, @name, '001');
                 INSERT INTO auth_page (AuthCode, building_guid, ShowView) VALUES (@Sub, @Building, @Sub);
@@ -73,8 +73,8 @@ namespace FrontendWebApi.Tests
 
             var panel = await app.PostForm("api/History/GetHistoryFilterPanel", Form("Account", "admin"));
             Assert.Equal("B1F", (string)panel["data"]["history_Builds"].Single(b => (string)b["building_guid"] == s.Building)["history_Floors"].Single()["full_name"]);
-            var panelMain = panel["data"]["history_Main_Systems"].Single(m => (string)m["main_system_tag"] == s.Main);
-            Assert.Equal((s.Sub, "泵浦"), ((string)panelMain["history_Sub_systems"].Single()["sub_system_tag"], (string)panelMain["history_Sub_systems"].Single()["full_name"]));
+            var panelMain = panel["data"]["history_Main_Systems"].Single(m => (string)m["main_system_tag"] == "M" + s.Main);
+            Assert.Equal(("S" + s.Sub, "泵浦"), ((string)panelMain["history_Sub_systems"].Single()["sub_system_tag"], (string)panelMain["history_Sub_systems"].Single()["full_name"]));
         }
 
         [Fact]

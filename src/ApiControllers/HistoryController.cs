@@ -877,9 +877,9 @@ namespace FrontendWebApi.ApiControllers
 
                 //取得系統
                 var mssql = $@"SELECT
-                                            ms.main_system_guid AS main_system_tag,
+                                            ms.main_system_tag,
                                             ms.full_name AS main_name,
-                                            ss.sub_system_guid AS sub_system_tag,
+                                            ss.sub_system_tag,
                                             ss.full_name AS sub_name
                                         FROM sub_system ss
                                         JOIN main_system ms ON ms.deleted = 0 AND ss.main_system_guid = ms.main_system_guid
