@@ -51,7 +51,7 @@ namespace FrontendWebApi.Tests
             await stubs.StartAsync();
             StubUrl = stubs.Services.GetService(typeof(IServer)) is IServer server
                 ? server.Features.Get<IServerAddressesFeature>().Addresses.First() + "/" : null;
-            await Execute("UPDATE variable SET system_value = @StubUrl WHERE system_type = 'website_config' AND system_key = 'website_url'", new { StubUrl });
+            await Execute("UPDATE variable SET system_value = @StubUrl WHERE system_key IN ('website_url', 'ApiBase')", new { StubUrl });
             client = CreateClient();
             var login = await Post("api/Login", new { account = "admin", password = "admin123" }, null);
             Token = (string)login["data"]["token"];

@@ -80,9 +80,6 @@ namespace FrontendWebApi.Tests
         [Fact]
         public async Task HistoryRawDataAsksTheStationForEachPoint()
         {
-            await AppFixture.Execute(@"DELETE FROM variable WHERE system_type = 'obixConfig';
-                INSERT INTO variable (system_type, system_key, system_value) VALUES ('obixConfig', 'ApiBase', @StubUrl), ('obixConfig', 'UserName', 'obix'), ('obixConfig', 'Password', 'obix-password')",
-                new { app.StubUrl });
             await Seed("H_B1_ME_PUMP_B1F_001", "ER", "SP");
 
             // ER has two records on Jan 1-2, SP exactly one

@@ -796,4 +796,7 @@ INSERT INTO userinfo (userinfo_guid, account, password, full_name, email, role_g
 INSERT INTO variable (system_type, system_key, system_value, system_parent_id, system_priority, deleted) VALUES
     ('logo', 'logo', 'logo.png', NULL, 0, 0),
     ('website_config', 'website_url', 'http://127.0.0.1:5100/', NULL, 0, 0),
-    ('show_main_system', 'show_main_system', 'true', NULL, 0, 0);
+    ('show_main_system', 'show_main_system', 'true', NULL, 0, 0),
+    ('obixConfig', 'ApiBase', 'http://127.0.0.1:5100/', NULL, 0, 0),
+    ('obixConfig', 'UserName', 'obix', NULL, 0, 0),
+    ('obixConfig', 'Password', 'obix-password', NULL, 0, 0);
