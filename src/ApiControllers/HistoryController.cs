@@ -130,7 +130,6 @@ namespace FrontendWebApi.ApiControllers
                     sheet.SetColumnWidth(0, 7680);
                     sheet.SetColumnWidth(1, 7680);
                     sheet.SetColumnWidth(2, 7680);
-
                     sheet.SetColumnWidth(3, 7680);
 
                     ICell cell = headerRow.CreateCell(0);
