@@ -3,19 +3,18 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
     [Collection("app")]
     public class AlarmTests
     {
-        private const string AdminRole = "0F6E4C1A-2B3D-4E5F-8A9B-0C1D2E3F4A5B";
         private const long Jan1At8 = 1704067200000; // 2024-01-01 08:00:00 +08:00
         private const string Fault = "s:$u8a2d$u5099$u7570$u5e38"; // 設備異常
         private readonly AppFixture app;
         public AlarmTests(AppFixture app) => this.app = app;
 
-        private static string G() => Guid.NewGuid().ToString();
 
         private record Seeded(string Building, string Main, string Sub, string Number);
 
@@ -52,9 +51,6 @@ namespace FrontendWebApi.Tests
                 INSERT INTO alarmorion_orionalarmfacetvalue (alarm, facetName, value) SELECT @record, MIN(id), @Fault FROM alarmorion_orionalarmfacetname WHERE facetName = 'msgText';",
                 new { record, source, Fault });
         }
-
-        private static Dictionary<string, string> Form(params string[] pairs) =>
-            Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]);
 
         [Fact]
         public async Task AlarmRecordsAreListedFilteredAndExported()

@@ -70,6 +70,27 @@ namespace FrontendWebApi.Tests
             await base.DisposeAsync();
         }
 
+        /// <summary>
+        /// The seeded admin account's role.
+        /// </summary>
+        public const string AdminRole = "0F6E4C1A-2B3D-4E5F-8A9B-0C1D2E3F4A5B";
+
+        public static string G() => Guid.NewGuid().ToString();
+
+        /// <summary>
+        /// Form fields from name, value pairs.
+        /// </summary>
+        public static Dictionary<string, string> Form(params string[] pairs) =>
+            Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]);
+
+        public static MultipartFormDataContent Multipart(Dictionary<string, string> fields, params (string name, string fileName, byte[] bytes)[] files)
+        {
+            var form = new MultipartFormDataContent();
+            foreach (var f in fields) form.Add(new StringContent(f.Value), f.Key);
+            foreach (var (name, fileName, bytes) in files) form.Add(new ByteArrayContent(bytes), name, fileName);
+            return form;
+        }
+
         public static async Task<int> Execute(string sql, object param = null)
         {
             using var conn = new MySqlConnection(ConnectionString);

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
@@ -9,7 +10,6 @@ namespace FrontendWebApi.Tests
     [Collection("app")]
     public class BuildTests
     {
-        private const string AdminRole = "0F6E4C1A-2B3D-4E5F-8A9B-0C1D2E3F4A5B";
         private readonly AppFixture app;
         public BuildTests(AppFixture app) => this.app = app;
 
@@ -51,9 +51,6 @@ namespace FrontendWebApi.Tests
             await AppFixture.Execute(@"INSERT INTO auth_page (AuthCode, AuthType, SubName, building_guid, ShowView) VALUES (@code, 1, @subName, @building_guid, @showView);
                 INSERT INTO role_auth (role_guid, AuthCode) VALUES (@AdminRole, @code);", new { code, subName, building_guid, showView, AdminRole });
         }
-
-        private static Dictionary<string, string> Form(params string[] kv) =>
-            Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
 
         private static JToken Find(JToken list, string key, string value) => list.First(x => (string)x[key] == value);
 

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using NPOI.XSSF.UserModel;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
@@ -13,7 +14,6 @@ namespace FrontendWebApi.Tests
         private readonly AppFixture app;
         public EmergencyTests(AppFixture app) => this.app = app;
 
-        private static string G() => Guid.NewGuid().ToString();
         private static int N() => Random.Shared.Next(100000, 999999999);
 
         /// <summary>POST form fields; a key may repeat (lists).</summary>

@@ -1,6 +1,7 @@
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
@@ -9,14 +10,6 @@ namespace FrontendWebApi.Tests
     {
         private readonly AppFixture app;
         public GraphManageTests(AppFixture app) => this.app = app;
-
-        private static MultipartFormDataContent Form(Dictionary<string, string> fields, params (string name, string fileName, byte[] bytes)[] files)
-        {
-            var form = new MultipartFormDataContent();
-            foreach (var f in fields) form.Add(new StringContent(f.Value), f.Key);
-            foreach (var (name, fileName, bytes) in files) form.Add(new ByteArrayContent(bytes), name, fileName);
-            return form;
-        }
 
         private async Task<int> Layer(string key) => (int)(await app.Post("GraphManage/SaveVar", new { system_key = key, system_parent_id = 0 }))["data"];
 
@@ -48,10 +41,10 @@ namespace FrontendWebApi.Tests
             var other = await Layer("他層" + u);
             var plan = Encoding.UTF8.GetBytes("plan " + u);
             var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "平面圖" + u, ["layer_id"] = layer.ToString(), ["oriOrgName"] = "plan.dwg", ["donOrgName"] = "null" };
-            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Form(fields, ("oriFile", "plan.dwg", plan))))["code"]);
-            Assert.Equal("0002", (string)(await app.Send("GraphManage/SaveGraMan", Form(fields, ("oriFile", "plan.dwg", plan))))["code"]);
+            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "plan.dwg", plan))))["code"]);
+            Assert.Equal("0002", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "plan.dwg", plan))))["code"]);
             fields["layer_id"] = other.ToString();
-            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Form(fields, ("oriFile", "plan.dwg", plan))))["code"]);
+            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "plan.dwg", plan))))["code"]);
 
             var listed = Assert.Single((await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"]);
             var id = (int)listed["id"];
@@ -62,7 +55,7 @@ namespace FrontendWebApi.Tests
             Assert.Equal(plan, await Download(oldName));
 
             var built = Encoding.UTF8.GetBytes("as built " + u);
-            Assert.Equal("修改成功", (string)(await app.Send("GraphManage/EdtOneGraMan", Form(new()
+            Assert.Equal("修改成功", (string)(await app.Send("GraphManage/EdtOneGraMan", Multipart(new()
             {
                 ["id"] = id.ToString(), ["code"] = "G-" + u, ["name"] = "竣工圖" + u, ["layer_id"] = layer.ToString(),
                 ["oriOrgName"] = "built.pdf",
@@ -79,7 +72,7 @@ namespace FrontendWebApi.Tests
         [Fact]
         public async Task UploadAnswersWhatWasPosted()
         {
-            var answer = await app.Send("api/Upload", Form(new(), ("file", "a.png", new byte[] { 1, 2, 3 })));
+            var answer = await app.Send("api/Upload", Multipart(new(), ("file", "a.png", new byte[] { 1, 2, 3 })));
             var file = Assert.Single(answer["data"]);
             Assert.Equal(("a.png", "file", 3), ((string)file["fileName"], (string)file["name"], (int)file["length"]));
         }

@@ -1,17 +1,16 @@
 using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
     [Collection("app")]
     public class HistoryTests
     {
-        private const string AdminRole = "0F6E4C1A-2B3D-4E5F-8A9B-0C1D2E3F4A5B";
         private readonly AppFixture app;
         public HistoryTests(AppFixture app) => this.app = app;
 
-        private static string G() => Guid.NewGuid().ToString();
 
         private record Seeded(string Building, string Tag, string Floor, string Main, string Sub, string Device, string Number);
 
@@ -40,9 +39,6 @@ namespace FrontendWebApi.Tests
             }
             return s;
         }
-
-        private static Dictionary<string, string> Form(params string[] pairs) =>
-            Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]);
 
         [Fact]
         public async Task PickersAnswerTheSystemsDevicesAndPointsTheUserMaySee()

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
@@ -9,7 +10,6 @@ namespace FrontendWebApi.Tests
         private readonly AppFixture app;
         public LightScheduleTests(AppFixture app) => this.app = app;
 
-        private static string G() => Guid.NewGuid().ToString();
 
         private Task<JToken> Form(string url, params (string k, object v)[] f) =>
             app.Send(url, new FormUrlEncodedContent(f.Select(p => new KeyValuePair<string, string>(p.k, p.v.ToString()))));

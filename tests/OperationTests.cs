@@ -2,6 +2,7 @@ using System.Drawing.Imaging;
 using NPOI.XSSF.UserModel;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static FrontendWebApi.Tests.AppFixture;
 
 namespace FrontendWebApi.Tests
 {
@@ -37,16 +38,8 @@ namespace FrontendWebApi.Tests
             return ms.ToArray();
         }
 
-        private static MultipartFormDataContent Form(Dictionary<string, string> fields, params (string name, string fileName, byte[] bytes)[] files)
-        {
-            var form = new MultipartFormDataContent();
-            foreach (var f in fields) form.Add(new StringContent(f.Value), f.Key);
-            foreach (var (name, fileName, bytes) in files) form.Add(new ByteArrayContent(bytes), name, fileName);
-            return form;
-        }
-
         private async Task SaveRecord(Tags t, int workType, string location, byte[] photo) =>
-            Assert.Equal("新增成功", (string)(await app.Send("Operation/SavOpeRecord", Form(new()
+            Assert.Equal("新增成功", (string)(await app.Send("Operation/SavOpeRecord", Multipart(new()
             {
                 ["id"] = "0", ["work_type"] = workType.ToString(), ["status"] = "0", ["location"] = location, ["error_code"] = "E" + t.U,
                 ["fix_do_code"] = t.Device, ["device_system_category_layer2"] = t.Sys, ["device_system_category_layer3"] = t.Sub,
@@ -109,7 +102,7 @@ namespace FrontendWebApi.Tests
 
             // 編輯: 移除原照片, 加一張新的
             var id = (int)rec["id"];
-            Assert.Equal("修改成功", (string)(await app.Send("Operation/SavOpeRecord", Form(new()
+            Assert.Equal("修改成功", (string)(await app.Send("Operation/SavOpeRecord", Multipart(new()
             {
                 ["id"] = id.ToString(), ["work_type"] = "1", ["status"] = "1", ["location"] = "新位置" + t.U, ["fix_do_code"] = t.Device,
                 ["lorf[0].id"] = (string)photo["id"], ["lorf[0].ori_file_name"] = "p.png", ["lorf[0].save_file_name"] = (string)photo["save_file_name"],
