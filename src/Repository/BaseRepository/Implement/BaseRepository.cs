@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -59,6 +60,30 @@ namespace Repository.BaseRepository.Implement
             return $"INSERT INTO {tableName} ({string.Join(", ", columns)}) VALUES ({string.Join(", ", columns.Select(c => "@" + c))})";
         }
 
+        /// <summary>
+        /// 在同一個交易中逐筆執行
+        /// </summary>
+        protected async Task InTransaction(List<Dictionary<string, object>> dicts, Func<IDbConnection, IDbTransaction, Dictionary<string, object>, Task> action, string before = null)
+        {
+            using IDbConnection conn = _databaseHelper.GetConnection();
+            conn.Open();
+            using IDbTransaction trans = conn.BeginTransaction();
+            if (before != null)
+            {
+                await conn.ExecuteAsync(before, null, trans);
+            }
+            foreach (var dict in dicts)
+            {
+                await action(conn, trans, dict);
+            }
+            trans.Commit();
+        }
+
+        protected static Task Insert(IDbConnection conn, IDbTransaction trans, Dictionary<string, object> dict, string tableName)
+        {
+            return conn.ExecuteAsync(InsertSql(dict, tableName), ToParameters(dict), trans);
+        }
+
         public async Task<List<T>> GetAllAsync<T>(string sql, object param = null)
         {
             using IDbConnection conn = _databaseHelper.GetConnection();
@@ -93,20 +118,9 @@ namespace Repository.BaseRepository.Implement
             return await conn.ExecuteScalarAsync<int>(InsertSql(dict, tableName) + "; SELECT LAST_INSERT_ID();", ToParameters(dict));
         }
 
-        public async Task AddMutiByCustomTable(List<Dictionary<string, object>> dicts, string tableName)
+        public Task AddMutiByCustomTable(List<Dictionary<string, object>> dicts, string tableName)
         {
-            if (dicts.Count == 0)
-            {
-                return;
-            }
-            using IDbConnection conn = _databaseHelper.GetConnection();
-            conn.Open();
-            using IDbTransaction trans = conn.BeginTransaction();
-            foreach (var dict in dicts)
-            {
-                await conn.ExecuteAsync(InsertSql(dict, tableName), ToParameters(dict), trans);
-            }
-            trans.Commit();
+            return InTransaction(dicts, (conn, trans, dict) => Insert(conn, trans, dict, tableName));
         }
 
         public async Task UpdateOneByCustomTable(Dictionary<string, object> dict, string tableName, string sWhere)

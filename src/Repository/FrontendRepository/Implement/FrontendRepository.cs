@@ -24,30 +24,6 @@ namespace Repository.FrontendRepository.Implement
             return string.Join(" AND ", keys.Select(c => $"{c} = @{c}"));
         }
 
-        /// <summary>
-        /// 在同一個交易中逐筆執行
-        /// </summary>
-        private async Task InTransaction(List<Dictionary<string, object>> dicts, Func<IDbConnection, IDbTransaction, Dictionary<string, object>, Task> action, string before = null)
-        {
-            using IDbConnection conn = _databaseHelper.GetConnection();
-            conn.Open();
-            using IDbTransaction trans = conn.BeginTransaction();
-            if (before != null)
-            {
-                await conn.ExecuteAsync(before, null, trans);
-            }
-            foreach (var dict in dicts)
-            {
-                await action(conn, trans, dict);
-            }
-            trans.Commit();
-        }
-
-        private static Task Insert(IDbConnection conn, IDbTransaction trans, Dictionary<string, object> dict, string tableName)
-        {
-            return conn.ExecuteAsync(InsertSql(dict, tableName), ToParameters(dict), trans);
-        }
-
         private static Task Update(IDbConnection conn, IDbTransaction trans, List<string> primaryKeys, Dictionary<string, object> dict, string tableName)
         {
             var sets = dict.Keys.Select(Column).Where(c => !primaryKeys.Contains(c, StringComparer.OrdinalIgnoreCase)).Select(c => $"{c} = @{c}");
