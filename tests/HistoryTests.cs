@@ -123,13 +123,13 @@ namespace FrontendWebApi.Tests
         {
             var export = await app.Post("History/OpeExportExcel", new[]
             {
-                new { deviceName = "P1", value = 12, timestamp = "2024-02-01T10:05:00", starttime = "2024-02-01T00:00:00", dateType = "day", type = "ME" },
+                new { deviceName = "P1", value = 12.5, timestamp = "2024-02-01T10:05:00", starttime = "2024-02-01T00:00:00", dateType = "day", type = "ME" },
             });
             Assert.Equal("history/歷史資料_2024-02-01.xlsx", (string)export["data"]);
             using var file = File.OpenRead(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "excel", (string)export["data"]));
             var sheet = new XSSFWorkbook(file).GetSheetAt(0);
             Assert.Equal(new[] { "類別", "設備名稱", "數值", "記錄時間" }, sheet.GetRow(0).Cells.Select(c => c.StringCellValue));
-            Assert.Equal(new[] { "ME", "P1", "12", "2024-02-01 10:05:00" }, sheet.GetRow(1).Cells.Select(c => c.ToString()));
+            Assert.Equal(new[] { "ME", "P1", "12.5", "2024-02-01 10:05:00" }, sheet.GetRow(1).Cells.Select(c => c.ToString()));
         }
     }
 }

@@ -339,7 +339,7 @@ namespace FrontendWebApi.Models
     public class HistoryExport
     {
         public string deviceName { get; set; }
-        public int value { get; set; }
+        public double value { get; set; }
         public DateTime timestamp { get; set; }
         public DateTime starttime { get; set; }
         public DateTime? endtime { get; set; }
