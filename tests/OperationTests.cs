@@ -38,13 +38,26 @@ namespace FrontendWebApi.Tests
             return ms.ToArray();
         }
 
-        private async Task SaveRecord(Tags t, int workType, string location, byte[] photo) =>
-            Assert.Equal("新增成功", (string)(await app.Send("Operation/SavOpeRecord", Multipart(new()
+        private async Task SaveRecord(Tags t, int workType, string location, byte[] photo, string fileName = "p.png") =>
+            Assert.Equal("新增成功", (string)(await SaveRecordAnswer(t, workType, location, photo, fileName))["data"]);
+
+        private Task<JToken> SaveRecordAnswer(Tags t, int workType, string location, byte[] photo, string fileName) =>
+            app.Send("Operation/SavOpeRecord", Multipart(new()
             {
                 ["id"] = "0", ["work_type"] = workType.ToString(), ["status"] = "0", ["location"] = location, ["error_code"] = "E" + t.U,
                 ["fix_do_code"] = t.Device, ["device_system_category_layer2"] = t.Sys, ["device_system_category_layer3"] = t.Sub,
-                ["start_time"] = "2024-05-01T09:00", ["lorf[0].ori_file_name"] = "p.png",
-            }, ("lorf[0].file", "p.png", photo))))["data"]);
+                ["start_time"] = "2024-05-01T09:00", ["lorf[0].ori_file_name"] = fileName,
+            }, ("lorf[0].file", fileName, photo)));
+
+        /// <summary>The locations (column 1) of the rows that OpeExportExcel writes for this request.</summary>
+        private async Task<List<string>> ExportedLocations(object request)
+        {
+            var answer = await app.Post("Operation/OpeExportExcel", request);
+            Assert.Equal("0000", (string)answer["code"]);
+            var file = await app.Request(HttpMethod.Get, "api/df?path=operation&fileName=" + Uri.EscapeDataString(((string)answer["data"]).Split('/')[1]) + "&token=" + app.Token);
+            var sheet = new XSSFWorkbook(await file.Content.ReadAsStreamAsync()).GetSheetAt(0);
+            return Enumerable.Range(1, Math.Max(sheet.LastRowNum, 0)).Select(sheet.GetRow).Select(r => r.GetCell(1).StringCellValue).ToList();
+        }
 
         [Fact]
         public async Task PickersAnswerSystemsAreasBuildingsFloorsAndDevices()
@@ -144,6 +157,15 @@ namespace FrontendWebApi.Tests
             }
             var firms = (await Export(null)).GetSheetAt(0);
             Assert.Contains(Enumerable.Range(1, firms.LastRowNum).Select(firms.GetRow), r => r.GetCell(1).StringCellValue == "廠商" + t.U && r.GetCell(0).StringCellValue == "子系統" + t.U);
+        }
+
+        [Fact]
+        public async Task ExportTakesOnlyTheOrdersCreatedBetweenItsStartAndEndDates()
+        {
+            var t = await Seed();
+            await SaveRecord(t, 2, "期間" + t.U, Png());
+            Assert.Contains("期間" + t.U, await ExportedLocations(new { work_type = 2, startdate = DateTime.Today.AddDays(-1), enddate = DateTime.Today.AddDays(2) }));
+            Assert.DoesNotContain("期間" + t.U, await ExportedLocations(new { work_type = 2, startdate = new DateTime(2020, 1, 1), enddate = new DateTime(2020, 1, 31) }));
         }
     }
 }

@@ -188,6 +188,7 @@ namespace FrontendWebApi.ApiControllers
             ApiResult<string> apiResult = new ApiResult<string>();
             string strdate = ee.startdate == null ? "" : ee.enddate == null ? "_" + ee.startdate.Value.ToString("yyyy-MM-dd") : "_" + ee.startdate.Value.ToString("yyyy-MM-dd") + "_" + ee.enddate.Value.ToString("yyyy-MM-dd");
             string excelname = (ee.work_type == null ? "廠商資料" : ee.work_type == 1 ? "保養記錄" : ee.work_type == 2 ? "維修" : null) + strdate + ".xlsx";
+            string strdatewhere = ee.startdate == null && ee.enddate == null ? "" : " and (opr.created_at >= ifnull(@startdate, opr.created_at) AND opr.created_at <= ifnull(@enddate, opr.created_at))";
             
             if (ee.work_type > 2 || ee.work_type < 1)
             {
@@ -340,10 +341,10 @@ namespace FrontendWebApi.ApiControllers
 			                                           and d.device_building_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 2), '_', -1) and d.device_floor_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 5), '_', -1)
 			                                           and d.device_system_tag = opr.device_system_category_layer2 and d.device_name_tag = opr.device_system_category_layer3
                                        left join userinfo ui on opr.work_person_id = ui.userinfo_guid
-                                       where opr.deleted = 0 and opr.work_type = 1;";
+                                       where opr.deleted = 0 and opr.work_type = 1" + strdatewhere + ";";
 
                         ISheet sheet = workbook.CreateSheet("廠商資料");
-                        Task<List<Operation_Record>> operation_record = backendRepository.GetAllAsync<Operation_Record>(queryString, null, null, "");
+                        Task<List<Operation_Record>> operation_record = backendRepository.GetAllAsync<Operation_Record>(queryString, null, new { ee.startdate, ee.enddate }, "");
                         List<Operation_Record_File> operation_record_file = new List<Operation_Record_File>();
                         if (operation_record.Result.Count > 0)
                         {
@@ -475,10 +476,10 @@ namespace FrontendWebApi.ApiControllers
 			                                        and d.device_building_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 2), '_', -1) and d.device_floor_tag = SUBSTRING_INDEX(SUBSTRING_INDEX(opr.fix_do_code, '_', 5), '_', -1)
 			                                        and d.device_system_tag = opr.device_system_category_layer2 and d.device_name_tag = opr.device_system_category_layer3
                                        left join userinfo ui on opr.work_person_id = ui.userinfo_guid
-                                       where opr.deleted = 0 and opr.work_type = 2";
+                                       where opr.deleted = 0 and opr.work_type = 2" + strdatewhere;
 
                         ISheet sheet = workbook.CreateSheet("廠商資料");
-                        Task<List<Operation_Record>> operation_record = backendRepository.GetAllAsync<Operation_Record>(queryString);
+                        Task<List<Operation_Record>> operation_record = backendRepository.GetAllAsync<Operation_Record>(queryString, new { ee.startdate, ee.enddate });
                         List<Operation_Record_File> operation_record_file = new List<Operation_Record_File>();
                         if (operation_record.Result.Count > 0)
                         {
