@@ -167,5 +167,13 @@ namespace FrontendWebApi.Tests
             Assert.Contains("期間" + t.U, await ExportedLocations(new { work_type = 2, startdate = DateTime.Today.AddDays(-1), enddate = DateTime.Today.AddDays(2) }));
             Assert.DoesNotContain("期間" + t.U, await ExportedLocations(new { work_type = 2, startdate = new DateTime(2020, 1, 1), enddate = new DateTime(2020, 1, 31) }));
         }
+
+        [Fact]
+        public async Task SavOpeRecordRefusesAnAttachmentWhoseTypeIsNotAllowed()
+        {
+            var t = await Seed();
+            Assert.Equal("9999", (string)(await SaveRecordAnswer(t, 1, "網頁" + t.U, System.Text.Encoding.UTF8.GetBytes("<p>hi</p>"), "note.html"))["code"]);
+            Assert.Empty(await AppFixture.Query<int>("SELECT id FROM operation_record WHERE location = @l", new { l = "網頁" + t.U }));
+        }
     }
 }

@@ -29,6 +29,7 @@ namespace FrontendWebApi.ApiControllers
     {
         private readonly Repository.BackendRepository.Interface.IBackendRepository backendRepository;
         private string operationFileSaveAsPath = "";
+        private static readonly string[] allowedFileExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip" };
         public OperationController(IBackendRepository backendRepository)
         {
             this.backendRepository = backendRepository;
@@ -953,6 +954,12 @@ namespace FrontendWebApi.ApiControllers
             ApiResult<string> apiResult = new ApiResult<string>();
             try
             {
+                if (or.lorf != null && or.lorf.Any(x => x.file != null && !allowedFileExtensions.Contains(Path.GetExtension(x.ori_file_name ?? ""), StringComparer.OrdinalIgnoreCase)))
+                {
+                    apiResult.Code = "9999";
+                    apiResult.Msg = "系統內部錯誤，請聯絡管理者。";
+                    return apiResult;
+                }
 
                 string queryString = @"select * from operation_record where id = @id";
                 Operation_Record ori = await backendRepository.GetOneAsync<Operation_Record>(queryString, new { or.id });
@@ -1003,7 +1010,7 @@ namespace FrontendWebApi.ApiControllers
                                 { "@deleted", 0 },
                                 { "@record_id", getor },
                                 { "@ori_file_name", orf.ori_file_name },
-                                { "@save_file_name", pictureguid + "." + orf.ori_file_name.Split('.')[1] },
+                                { "@save_file_name", pictureguid + Path.GetExtension(orf.ori_file_name) },
                                 { "@created_by", myUser.userinfo_guid },
                                 { "@created_at", DateTime.Now }
                             };
@@ -1013,7 +1020,7 @@ namespace FrontendWebApi.ApiControllers
                                 Directory.CreateDirectory(operationFileSaveAsPath);
                             }
 
-                            string fileName = pictureguid + "." + orf.ori_file_name.Split('.')[1];
+                            string fileName = pictureguid + Path.GetExtension(orf.ori_file_name);
                             string filePath = Path.Combine(operationFileSaveAsPath, fileName);
                             using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                             {
@@ -1075,7 +1082,7 @@ namespace FrontendWebApi.ApiControllers
                                     { "@deleted", 0 },
                                     { "@record_id", or.id },
                                     { "@ori_file_name", orf.ori_file_name },
-                                    { "@save_file_name", pictureguid + "." + orf.ori_file_name.Split('.')[1] },
+                                    { "@save_file_name", pictureguid + Path.GetExtension(orf.ori_file_name) },
                                     { "@created_by", myUser.userinfo_guid },
                                     { "@created_at", DateTime.Now }
                                 };
@@ -1085,7 +1092,7 @@ namespace FrontendWebApi.ApiControllers
                                     Directory.CreateDirectory(operationFileSaveAsPath);
                                 }
 
-                                string fileName = pictureguid + "." + orf.ori_file_name.Split('.')[1];
+                                string fileName = pictureguid + Path.GetExtension(orf.ori_file_name);
                                 string filePath = Path.Combine(operationFileSaveAsPath, fileName);
                                 using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                                 {
