@@ -351,7 +351,7 @@ namespace FrontendWebApi.ApiControllers
                         {
                             foreach (var item in operation_record.Result)
                             {
-                                queryString = @"select * from operation_record_file where record_id = @record_id";
+                                queryString = @"select * from operation_record_file where record_id = @record_id and deleted = 0";
                                 operation_record_file = backendRepository.GetAllAsync<Operation_Record_File>(queryString, new { record_id = item.id }).Result;
                                 item.lorf = operation_record_file;
                             }
@@ -428,15 +428,15 @@ namespace FrontendWebApi.ApiControllers
                                             sheet.SetColumnWidth(i, 16 * fileList.Count * 256);
                                             foreach (var file in fileList)
                                             {                                                
-                                                string pictureType = (file.Split('.')[1].ToUpper().Equals("JPG") ? "PNG" : file.Split('.')[1].ToUpper());
+                                                string pictureType = "JPEG"; // 縮圖一律存成 JPEG (見下方 pPicture.Save)
                                                 string imgPath = Path.Combine(operationFileSaveAsPath, file);
-                                                System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
+                                                using System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
                                                 decimal perslow = (decimal)img.Height / (decimal)img.Width;
                                                 int newWidth = 100;
                                                 int newHeight = decimal.ToInt32(perslow * newWidth);
-                                                System.Drawing.Image pPicture = img.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero);
+                                                using System.Drawing.Image pPicture = img.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero);
                                                 
-                                                MemoryStream PicturememoryStream = new MemoryStream();
+                                                using MemoryStream PicturememoryStream = new MemoryStream();
                                                 pPicture.Save(PicturememoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
 
                                                 int pictureIdx = 0;
@@ -486,7 +486,7 @@ namespace FrontendWebApi.ApiControllers
                         {
                             foreach (var item in operation_record.Result)
                             {
-                                queryString = @"select * from operation_record_file where record_id = @record_id";
+                                queryString = @"select * from operation_record_file where record_id = @record_id and deleted = 0";
                                 operation_record_file = backendRepository.GetAllAsync<Operation_Record_File>(queryString, new { record_id = item.id }).Result;
                                 item.lorf = operation_record_file;
                             }
@@ -573,15 +573,15 @@ namespace FrontendWebApi.ApiControllers
                                             sheet.SetColumnWidth(i, 16 * fileList.Count * 256);
                                             foreach (var file in fileList)
                                             {
-                                                string pictureType = (file.Split('.')[1].ToUpper().Equals("JPG") ? "PNG" : file.Split('.')[1].ToUpper());
+                                                string pictureType = "JPEG"; // 縮圖一律存成 JPEG (見下方 pPicture.Save)
                                                 string imgPath = Path.Combine(operationFileSaveAsPath, file);
-                                                System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
+                                                using System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
                                                 decimal perslow = (decimal)img.Height / (decimal)img.Width;
                                                 int newWidth = 100;
                                                 int newHeight = decimal.ToInt32(perslow * newWidth);
-                                                System.Drawing.Image pPicture = img.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero);
+                                                using System.Drawing.Image pPicture = img.GetThumbnailImage(newWidth, newHeight, () => false, IntPtr.Zero);
 
-                                                MemoryStream PicturememoryStream = new MemoryStream();
+                                                using MemoryStream PicturememoryStream = new MemoryStream();
                                                 pPicture.Save(PicturememoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
 
                                                 int pictureIdx = 0;
