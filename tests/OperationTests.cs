@@ -169,6 +169,14 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task ExportWritesAnOrderWhoseAttachmentIsAPdf()
+        {
+            var t = await Seed();
+            await SaveRecord(t, 1, "文件" + t.U, System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n"), "report.pdf");
+            Assert.Contains("文件" + t.U, await ExportedLocations(new { work_type = 1 }));
+        }
+
+        [Fact]
         public async Task SavOpeRecordRefusesAnAttachmentWhoseTypeIsNotAllowed()
         {
             var t = await Seed();

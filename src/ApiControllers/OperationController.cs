@@ -30,6 +30,7 @@ namespace FrontendWebApi.ApiControllers
         private readonly Repository.BackendRepository.Interface.IBackendRepository backendRepository;
         private string operationFileSaveAsPath = "";
         private static readonly string[] allowedFileExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip" };
+        private static readonly string[] imageFileExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
         public OperationController(IBackendRepository backendRepository)
         {
             this.backendRepository = backendRepository;
@@ -428,6 +429,7 @@ namespace FrontendWebApi.ApiControllers
                                             sheet.SetColumnWidth(i, 16 * fileList.Count * 256);
                                             foreach (var file in fileList)
                                             {                                                
+                                                if (!imageFileExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)) continue;
                                                 string pictureType = "JPEG"; // 縮圖一律存成 JPEG (見下方 pPicture.Save)
                                                 string imgPath = Path.Combine(operationFileSaveAsPath, file);
                                                 using System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
@@ -573,6 +575,7 @@ namespace FrontendWebApi.ApiControllers
                                             sheet.SetColumnWidth(i, 16 * fileList.Count * 256);
                                             foreach (var file in fileList)
                                             {
+                                                if (!imageFileExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)) continue;
                                                 string pictureType = "JPEG"; // 縮圖一律存成 JPEG (見下方 pPicture.Save)
                                                 string imgPath = Path.Combine(operationFileSaveAsPath, file);
                                                 using System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath);
