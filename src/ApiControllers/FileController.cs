@@ -3,9 +3,13 @@ using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net;
 using FrontendWebApi.Models;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Microsoft.IdentityModel.Tokens;
 using Repository.BackendRepository.Interface;
 using Repository.FrontendRepository.Interface;
 
@@ -103,7 +107,17 @@ namespace FrontendWebApi.ApiControllers
         public ActionResult DownloadFile(string path, string fileName, string token)
         {
 
-            JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadJwtToken(token);
+            JwtSecurityToken jwtToken;
+            try
+            {
+                var parameters = HttpContext.RequestServices.GetRequiredService<IOptionsMonitor<JwtBearerOptions>>().Get(JwtBearerDefaults.AuthenticationScheme).TokenValidationParameters;
+                new JwtSecurityTokenHandler().ValidateToken(token, parameters, out SecurityToken validatedToken);
+                jwtToken = validatedToken as JwtSecurityToken;
+            }
+            catch (Exception)
+            {
+                jwtToken = null;
+            }
 
             if (jwtToken == null)
             {
@@ -120,7 +134,7 @@ namespace FrontendWebApi.ApiControllers
             var containerPath = Path.Combine(excelRootPath, path);
             var filePath = Path.Combine(containerPath, fileName);
 
-            if (!IsInsideFolder(excelRootPath, filePath))
+            if (!IsInsideFolder(excelRootPath, filePath) || !System.IO.File.Exists(filePath))
             {
                 return NotFound("找不到文件");
             }
