@@ -21,6 +21,11 @@ namespace FrontendWebApi.ApiControllers
         private string graph_manage_layer1 = "graph_manage_layer1";
         private string graph_manage_layer2 = "graph_manage_layer2";
         private string graphManageFileSaveAsPath = "";
+        //可上傳的圖資副檔名
+        private static readonly HashSet<string> allowedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip"
+        };
 
         public GraphManageController(IBackendRepository backendRepository, IFrontendRepository frontendRepository)
         {
@@ -301,6 +306,14 @@ namespace FrontendWebApi.ApiControllers
                     return apiResult;
                 }
 
+                if ((gii.oriOrgName != null && gii.oriFile != null && !allowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
+                    || (gii.donOrgName != null && gii.donFile != null && !allowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
+                {
+                    apiResult.Code = "0002";
+                    apiResult.Data = "不允許的檔案類型";
+                    return apiResult;
+                }
+
                 Dictionary<string, object> graph_manage = new Dictionary<string, object>();
 
                 Guid newGuid = Guid.NewGuid();
@@ -311,14 +324,14 @@ namespace FrontendWebApi.ApiControllers
                 {
                     //移除舊的原始檔圖資
                     FolderFunction FolDel = new FolderFunction();
-                    FolDel.DeleteFile(Path.Combine(graphManageFileSaveAsPath, gio?.oriSavName));
+                    FolDel.DeleteFile(Path.Combine(graphManageFileSaveAsPath, Path.GetFileName(gio?.oriSavName)));
                     oriSizae = null;
                 }
-                fileSavName = gii?.oriSavName ?? null;
+                fileSavName = Path.GetFileName(gii?.oriSavName);
 
                 if (gii.oriOrgName != null && gii.oriFile != null)
                 {
-                    fileSavName = newGuid.ToString() + '.' + gii.oriOrgName.Split('.')[1];
+                    fileSavName = newGuid.ToString() + Path.GetExtension(gii.oriOrgName);
 
                     string filePath = Path.Combine(graphManageFileSaveAsPath, fileSavName);
                     using (var stream = new FileStream(filePath, FileMode.Create))
@@ -332,7 +345,7 @@ namespace FrontendWebApi.ApiControllers
                 graph_manage.Add("@oriOrgName", gii.oriOrgName);
                 graph_manage.Add("@oriSavName", fileSavName);
 
-                fileSavName = gii?.donSavName ?? null;
+                fileSavName = Path.GetFileName(gii?.donSavName);
                 newGuid = Guid.NewGuid();
                 long? donSizae = gio.donSize ?? null;
 
@@ -340,13 +353,13 @@ namespace FrontendWebApi.ApiControllers
                 {
                     //移除舊的完工檔圖資
                     FolderFunction FolDel = new FolderFunction();
-                    FolDel.DeleteFile(Path.Combine(graphManageFileSaveAsPath, gio.donSavName));
+                    FolDel.DeleteFile(Path.Combine(graphManageFileSaveAsPath, Path.GetFileName(gio.donSavName)));
                     donSizae = null;
                 }
 
                 if (gii.donOrgName != null && gii.donFile != null)
                 {
-                    fileSavName = newGuid.ToString() + '.' + gii.donOrgName.Split('.')[1];
+                    fileSavName = newGuid.ToString() + Path.GetExtension(gii.donOrgName);
 
                     string filePath = Path.Combine(graphManageFileSaveAsPath, fileSavName);
                     using (var stream = new FileStream(filePath, FileMode.Create))
@@ -403,6 +416,14 @@ namespace FrontendWebApi.ApiControllers
                     return apiResult;
                 }
 
+                if ((gii.oriOrgName != null && !allowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
+                    || (gii.donOrgName != null && !allowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
+                {
+                    apiResult.Code = "0002";
+                    apiResult.Data = "不允許的檔案類型";
+                    return apiResult;
+                }
+
                 Dictionary<string, object> graph_manage = new Dictionary<string, object>();
 
                 if (gii.oriOrgName != null || gii.donOrgName != null)
@@ -415,7 +436,7 @@ namespace FrontendWebApi.ApiControllers
                     if (gii.oriOrgName != null)
                     {
                         newGuid = Guid.NewGuid();
-                        oriSavName = newGuid.ToString() + '.' + gii.oriOrgName.Split('.')[1];
+                        oriSavName = newGuid.ToString() + Path.GetExtension(gii.oriOrgName);
 
                         string filePath = Path.Combine(graphManageFileSaveAsPath, oriSavName); 
                         using (var stream = new FileStream(filePath, FileMode.Create))
@@ -432,7 +453,7 @@ namespace FrontendWebApi.ApiControllers
                     if (gii.donOrgName != null)
                     {
                         newGuid = Guid.NewGuid();
-                        donSavName = newGuid.ToString() + '.' + gii.donOrgName.Split('.')[1];
+                        donSavName = newGuid.ToString() + Path.GetExtension(gii.donOrgName);
 
                         string filePath = Path.Combine(graphManageFileSaveAsPath, donSavName);
                         using (var stream = new FileStream(filePath, FileMode.Create))
