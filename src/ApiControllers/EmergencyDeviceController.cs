@@ -493,7 +493,7 @@ namespace FrontendWebApi.ApiControllers
                     GetDeviceGroup b = new GetDeviceGroup()
                     {
                         Value = x.Key,
-                        Name = x.Select(a => a.disater_name).FirstOrDefault().ToString(),
+                        Name = x.Select(a => a.disater_name).FirstOrDefault()?.ToString(),
                         groupBuildings = new List<GroupBuildings>()
                     };
                     var buildingGroup = x.GroupBy(a => a.device_building_guid);
@@ -506,7 +506,7 @@ namespace FrontendWebApi.ApiControllers
                         GroupBuildings a = new GroupBuildings()
                         {
                             guid = building.Key,
-                            name = building.Select(a => a.building_name).FirstOrDefault().ToString(),
+                            name = building.Select(a => a.building_name).FirstOrDefault()?.ToString(),
                             device_amount = 0,
                             groupFloors = new List<GroupFloor>()
                         };
@@ -516,7 +516,7 @@ namespace FrontendWebApi.ApiControllers
                             GroupFloor c = new GroupFloor()
                             {
                                 guid = floor.Key,
-                                name = floor.Select(a => a.floor_name).FirstOrDefault().ToString(),
+                                name = floor.Select(a => a.floor_name).FirstOrDefault()?.ToString(),
                                 groupLayer2s = new List<GroupLayer2>()
                             };
                             var layer2Group = floor.GroupBy(a => a.device_system_category_layer2);
@@ -525,7 +525,7 @@ namespace FrontendWebApi.ApiControllers
                                 GroupLayer2 d = new GroupLayer2()
                                 {
                                         value = layer2.Key,
-                                        name = layer2.Select(a => a.system_category_layer2).FirstOrDefault().ToString(),
+                                        name = layer2.Select(a => a.system_category_layer2).FirstOrDefault()?.ToString(),
                                         device_amount = 0,
                                         groupLayer3s = new List<GroupLayer3>()
                                    };
@@ -535,7 +535,7 @@ namespace FrontendWebApi.ApiControllers
                                     GroupLayer3 e = new GroupLayer3()
                                     {
                                         value = layer3.Key,
-                                        name = layer3.Select(a => a.system_category_layer3).FirstOrDefault().ToString(),
+                                        name = layer3.Select(a => a.system_category_layer3).FirstOrDefault()?.ToString(),
                                         device_amount = layer3.Select(a => a.device_amount).FirstOrDefault()
                                     };
                                     d.groupLayer3s.Add(e);
