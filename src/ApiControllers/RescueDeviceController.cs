@@ -239,7 +239,7 @@ namespace FrontendWebApi.ApiControllers
             memoryStream.Flush();
             memoryStream.Seek(0, SeekOrigin.Begin);
 
-            return File(memoryStream, "application/vnd.ms-excel", $"{ex.buildname}-{sheetName}.xlsx");
+            return File(memoryStream, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", $"{ex.buildname}-{sheetName}.xlsx");
         }
     }
 }
