@@ -102,6 +102,19 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task DeviceGroupTreeListsAGroupWhoseBuildingIsGone()
+        {
+            int n = N();
+            await Var("disaster", "災" + n, n);
+            await AppFixture.Execute("INSERT INTO device_group (device_disaster, device_building_guid, device_floor_guid, device_system_category_layer2, device_system_category_layer3, device_amount) VALUES (@n, @b, @f, 'L2', 'L3', 1)", new { n, b = G(), f = G() });
+
+            var answer = await app.Post("api/EmergencyDevice/GetDeviceGroup", new { });
+            Assert.Equal("0000", (string)answer["code"]);
+            var building = answer["data"].Single(x => (string)x["value"] == n.ToString())["groupBuildings"].Single();
+            Assert.Equal(JTokenType.Null, building["name"].Type);
+        }
+
+        [Fact]
         public async Task OpeningADrillWritesTheEvent()
         {
             var (b, _) = await BuildingFloor("棟");

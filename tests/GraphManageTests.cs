@@ -70,6 +70,46 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task SavedNamesTakeTheLastExtension()
+        {
+            var u = Guid.NewGuid().ToString("N")[..8];
+            var layer = await Layer("圖層" + u);
+            var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "平面圖", ["layer_id"] = layer.ToString(), ["oriOrgName"] = "plan.v2.dwg", ["donOrgName"] = "null" };
+            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "plan.v2.dwg", new byte[] { 1 }))))["code"]);
+            Assert.EndsWith(".dwg", (string)Assert.Single((await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"])["oriSavName"]);
+        }
+
+        [Fact]
+        public async Task UploadsOfOtherFileTypesAreRefused()
+        {
+            var u = Guid.NewGuid().ToString("N")[..8];
+            var layer = await Layer("圖層" + u);
+            var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "頁面", ["layer_id"] = layer.ToString(), ["oriOrgName"] = "page.html", ["donOrgName"] = "null" };
+            Assert.Equal("0002", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "page.html", new byte[] { 1 }))))["code"]);
+            Assert.Empty((await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"]);
+        }
+
+        [Fact]
+        public async Task DfGivesTheFileOnlyForASignedToken()
+        {
+            var u = Guid.NewGuid().ToString("N")[..8];
+            Directory.CreateDirectory(Path.Combine("wwwroot", "excel", "graph"));
+            File.WriteAllText(Path.Combine("wwwroot", "excel", "graph", u + ".xlsx"), u);
+            string Part(object o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(o))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var unsigned = Part(new { alg = "none", typ = "JWT" }) + "." + Part(new { iss = "FrontendWebApi", exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() }) + ".";
+
+            async Task<(System.Net.HttpStatusCode, string)> Df(string token)
+            {
+                var response = await app.Request(HttpMethod.Get, "api/df?path=graph&fileName=" + u + ".xlsx&token=" + token);
+                return (response.StatusCode, await response.Content.ReadAsStringAsync());
+            }
+            var (code, body) = await Df(unsigned);
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, code);
+            Assert.NotEqual(u, body);
+            Assert.Equal((System.Net.HttpStatusCode.OK, u), await Df(app.Token));
+        }
+
+        [Fact]
         public async Task UploadAnswersWhatWasPosted()
         {
             var answer = await app.Send("api/Upload", Multipart(new(), ("file", "a.png", new byte[] { 1, 2, 3 })));
