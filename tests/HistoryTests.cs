@@ -74,6 +74,26 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task FilterPanelShowsTheSignedInUsersBuildingsNotTheAccountSent()
+        {
+            var n = G()[..6];
+            var mine = await Seed($"H_B1_F{n}_P{n}_B1F_001");
+            var building = G();
+            var other = new { Building = building, Role = G(), Account = "u" + G()[..8] };
+            await AppFixture.Execute(@"
+                INSERT INTO building (building_guid, building_tag, full_name) VALUES (@Building, 'OTHER', '他棟');
+                INSERT INTO floor (floor_guid, building_guid, full_name) VALUES (UUID(), @Building, '1F');
+                INSERT INTO userinfo (userinfo_guid, account, role_guid) VALUES (UUID(), @Account, @Role);
+                INSERT INTO auth_page (AuthCode, building_guid, ShowView) VALUES (@Role, @Building, @Role);
+                INSERT INTO role_auth (role_guid, AuthCode) VALUES (@Role, @Role);", other);
+
+            var panel = await app.PostForm("api/History/GetHistoryFilterPanel", Form("Account", other.Account));
+            Assert.Equal("0000", (string)panel["code"]);
+            Assert.Contains(panel["data"]["history_Builds"], b => (string)b["building_guid"] == mine.Building);
+            Assert.DoesNotContain(panel["data"]["history_Builds"], b => (string)b["building_guid"] == building);
+        }
+
+        [Fact]
         public async Task HistoryRawDataAsksTheStationForEachPoint()
         {
             await Seed("H_B1_ME_PUMP_B1F_001", "ER", "SP");
@@ -89,6 +109,17 @@ namespace FrontendWebApi.Tests
             var unknown = await app.PostForm("api/History/GetHistoryRawData", Form("Start_timstamp", "2024-01-01", "End_timstamp", "2024-01-02",
                 "HistoryItems[0].Device_number_point", "H_B1_ME_PUMP_B1F_001:XX"));
             Assert.Equal(("9998", "H_B1_ME_PUMP_B1F_001_XX"), ((string)unknown["code"], (string)unknown["msg"]));
+        }
+
+        [Fact]
+        public async Task HistoryOfAPointWithoutItsItemRowIsStillAnswered()
+        {
+            // no device_item row for the meter's KW point
+            var history = await app.PostForm("api/History/GetHistoryRawData", Form("Start_timstamp", "2024-01-02", "End_timstamp", "2024-01-02",
+                "HistoryItems[0].Device_number_point", "H_B1_EE_METER_B1F_001:KW"));
+            Assert.Equal("0000", (string)history["code"]);
+            Assert.Equal(new[] { "H_B1_EE_METER_B1F_001 KW 101.25 2024-01-02 00:00:00", "H_B1_EE_METER_B1F_001 KW 99.75 2024-01-02 01:00:00" },
+                history["data"].Select(r => $"{r["device_number"]} {r["points"]} {r["value"]} {r["timestamp"]}"));
         }
 
         [Fact]

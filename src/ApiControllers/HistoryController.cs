@@ -46,7 +46,7 @@ namespace FrontendWebApi.ApiControllers
         public ActionResult<ApiResult<string>> OpeExportExcel([FromBody] List<HistoryExport> lhe)
         {
             ApiResult<string> result = new ApiResult<string>(null);
-            if (lhe == null)
+            if (lhe == null || lhe.Count == 0)
             {
                 result.Code = "0001";
                 result.Msg = "沒有資料匯入";
@@ -846,7 +846,7 @@ namespace FrontendWebApi.ApiControllers
                                                             )
                                           ORDER BY b.priority, f.priority";
 
-                var bwRaws = await frontendRepository.GetAllAsync<BuildingFloorRawData>(bwsql, post);
+                var bwRaws = await frontendRepository.GetAllAsync<BuildingFloorRawData>(bwsql, new { Account = myUser.account });
 
                 var bwGroup = bwRaws.GroupBy(x => x.building_guid).ToList();
 
@@ -892,7 +892,7 @@ namespace FrontendWebApi.ApiControllers
                                                                 )
                                         ORDER BY ms.priority, ss.priority";
 
-                var msRaws = await frontendRepository.GetAllAsync<HistoryDBMainSub>(mssql, post);
+                var msRaws = await frontendRepository.GetAllAsync<HistoryDBMainSub>(mssql, new { Account = myUser.account });
                 var msGroup = msRaws.GroupBy(x => x.main_system_tag).ToList();
 
                 List<History_Main_system> history_Main_Systems = new List<History_Main_system>();
@@ -1031,8 +1031,9 @@ namespace FrontendWebApi.ApiControllers
                         xmlStream.Write(xmlBytes, 0, xmlBytes.Length);
                     }
 
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    string json = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    using StreamReader reader = new StreamReader(response.GetResponseStream());
+                    string json = reader.ReadToEnd();
 
                     doc.LoadXml(json);
                     string JsonValue = JsonConvert.SerializeXmlNode(doc);
@@ -1060,7 +1061,7 @@ namespace FrontendWebApi.ApiControllers
                                     var splits = item.Device_number_point.Split(":");
                                     var device_number = splits[0];
                                     var point = splits[1];
-                                    var guideitem = guides.Where(x => x.Device_number == device_number && x.Points == point).FirstOrDefault();
+                                    var guideitem = guides.Where(x => x.Device_number == device_number && x.Points == point).FirstOrDefault() ?? new DeviceItemInfo() { Device_number = device_number, Points = point };
 
                                     hrd.Building_name = guideitem.Building_name;
                                     hrd.Main_system_name = guideitem.Main_system_name;
