@@ -77,6 +77,14 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task AlarmFilterPanelIsTheSignedInUsers()
+        {
+            var s = await Seed();
+            var panel = await app.Post("api/AlarmRecord/GetAlarmRecordFilterPanel?account=nobody", new { });
+            Assert.Contains(panel["data"], b => (string)b["building_guid"] == s.Building);
+        }
+
+        [Fact]
         public async Task LiveValuesAndDevicesInAlarmAreListed()
         {
             var s = await Seed();

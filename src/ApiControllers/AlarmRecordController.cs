@@ -65,7 +65,7 @@ namespace FrontendWebApi.ApiControllers
 
                 var alarmRecordPanelRawData = await frontendRepository.GetAllAsync<AlarmRecordPanelRawData>(querySql, new
                 {
-                    Account = account
+                    Account = myUser.account
                 });
 
                 //組合出資料
@@ -228,7 +228,7 @@ namespace FrontendWebApi.ApiControllers
                         }
                         catch (FormatException)
                         {
-
+                            chChineseWords = alarmRecord.msgText;
                         }
 
                         alarmRecord.msgText = chChineseWords;
