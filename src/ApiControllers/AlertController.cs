@@ -137,7 +137,7 @@ namespace FrontendWebApi.ApiControllers
             {
                 foreach (var alert in alerts)
                 {
-                    string strsql = "select formId from operation_record where error_code = @error_code";
+                    string strsql = "select formId from operation_record where error_code = @error_code and deleted = 0";
 
                     Task<string> formId = backendRepository.GetOneAsync<string>(strsql, new {error_code = alert.uuid});
 
@@ -192,7 +192,7 @@ namespace FrontendWebApi.ApiControllers
             workbook.Write(ms);
             ms.Flush();
             ms.Seek(0, SeekOrigin.Begin);
-            return File(ms, "application/vnd.ms-excel", "廠商資料.xlsx");
+            return File(ms, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "廠商資料.xlsx");
         }
 
         /// <summary>
