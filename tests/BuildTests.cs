@@ -248,5 +248,13 @@ namespace FrontendWebApi.Tests
             Assert.Equal(("0000", "新電表"), ((string)saved["code"], (string)saved["data"]));
             Assert.Equal("新電表", (await AppFixture.Query<string>("SELECT full_name FROM device WHERE device_guid = @Dev", w)).Single());
         }
+
+        [Fact]
+        public async Task LightingScheduleMenuIsFoundByTheDeviceGuid()
+        {
+            var w = await Seed();
+            var lighting = await app.Post("api/Device/GetLigSchList", new { device_guid = w.Dev });
+            Assert.Equal(("urn:b", w.BTag, w.Sub), ((string)lighting["data"]["urn_3D"], (string)lighting["data"]["building_tag"], (string)lighting["data"]["sub_system_tag"]));
+        }
     }
 }

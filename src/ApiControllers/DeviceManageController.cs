@@ -735,8 +735,9 @@ namespace FrontendWebApi.ApiControllers
                 {
                     stream.Write(postData, 0, postData.Length);
                 }
-                var response = (HttpWebResponse)httpWebRequest.GetResponse();
-                var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using var response = (HttpWebResponse)httpWebRequest.GetResponse();
+                using var reader = new StreamReader(response.GetResponseStream());
+                var responseString = reader.ReadToEnd();
                 var statuscode = (int)response.StatusCode;
                 if (statuscode != 200)
                 {
@@ -964,12 +965,11 @@ namespace FrontendWebApi.ApiControllers
             {
                 string sql = @"SELECT b.urn_3D,bm.* FROM building_menu bm
                         JOIN building b on b.building_tag = bm.building_tag
-                        WHERE bm.building_tag = @building_tag AND bm.main_system_tag = @main_system_tag AND bm.sub_system_tag = @sub_system_tag";
+                        JOIN device d ON d.device_building_tag = bm.building_tag AND d.device_system_tag = bm.main_system_tag AND d.device_name_tag = bm.sub_system_tag
+                        WHERE d.device_guid = @device_guid";
                 BuildBuildingMenu db = await frontendRepository.GetOneAsync<BuildBuildingMenu>(sql, new
                 {
-                    fd.sub_system_tag,
-                    fd.main_system_tag,
-                    fd.building_tag
+                    fd.device_guid
                 });
                 apiResult.Data = db;
                 apiResult.Code = "0000";
