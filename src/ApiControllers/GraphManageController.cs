@@ -21,11 +21,6 @@ namespace FrontendWebApi.ApiControllers
         private string graph_manage_layer1 = "graph_manage_layer1";
         private string graph_manage_layer2 = "graph_manage_layer2";
         private string graphManageFileSaveAsPath = "";
-        //可上傳的圖資副檔名
-        private static readonly HashSet<string> allowedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip"
-        };
 
         public GraphManageController(IBackendRepository backendRepository, IFrontendRepository frontendRepository)
         {
@@ -306,8 +301,8 @@ namespace FrontendWebApi.ApiControllers
                     return apiResult;
                 }
 
-                if ((gii.oriOrgName != null && gii.oriFile != null && !allowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
-                    || (gii.donOrgName != null && gii.donFile != null && !allowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
+                if ((gii.oriOrgName != null && gii.oriFile != null && !FolderFunction.AllowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
+                    || (gii.donOrgName != null && gii.donFile != null && !FolderFunction.AllowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
                 {
                     apiResult.Code = "0002";
                     apiResult.Data = "不允許的檔案類型";
@@ -416,8 +411,8 @@ namespace FrontendWebApi.ApiControllers
                     return apiResult;
                 }
 
-                if ((gii.oriOrgName != null && !allowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
-                    || (gii.donOrgName != null && !allowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
+                if ((gii.oriOrgName != null && !FolderFunction.AllowedExtensions.Contains(Path.GetExtension(gii.oriOrgName)))
+                    || (gii.donOrgName != null && !FolderFunction.AllowedExtensions.Contains(Path.GetExtension(gii.donOrgName))))
                 {
                     apiResult.Code = "0002";
                     apiResult.Data = "不允許的檔案類型";

@@ -29,7 +29,6 @@ namespace FrontendWebApi.ApiControllers
     {
         private readonly Repository.BackendRepository.Interface.IBackendRepository backendRepository;
         private string operationFileSaveAsPath = "";
-        private static readonly string[] allowedFileExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip" };
         private static readonly string[] imageFileExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
         public OperationController(IBackendRepository backendRepository)
         {
@@ -957,7 +956,7 @@ namespace FrontendWebApi.ApiControllers
             ApiResult<string> apiResult = new ApiResult<string>();
             try
             {
-                if (or.lorf != null && or.lorf.Any(x => x.file != null && !allowedFileExtensions.Contains(Path.GetExtension(x.ori_file_name ?? ""), StringComparer.OrdinalIgnoreCase)))
+                if (or.lorf != null && or.lorf.Any(x => x.file != null && !FolderFunction.AllowedExtensions.Contains(Path.GetExtension(x.ori_file_name ?? ""))))
                 {
                     apiResult.Code = "9999";
                     apiResult.Msg = "系統內部錯誤，請聯絡管理者。";

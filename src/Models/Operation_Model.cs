@@ -348,6 +348,12 @@ namespace FrontendWebApi.Models
 
     public class FolderFunction
     {
+        //可上傳的附件、圖資副檔名
+        public static readonly HashSet<string> AllowedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".dwg", ".zip"
+        };
+
         public void CreateFolder(string folderPath, int type)
         {
             DirectoryInfo dir = new DirectoryInfo(folderPath);
