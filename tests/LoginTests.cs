@@ -35,6 +35,13 @@ namespace FrontendWebApi.Tests
         }
 
         [Fact]
+        public async Task CheckJwtWithoutATokenGives5000()
+        {
+            var check = await app.Post("Login/CheckJwt", new { }, null);
+            Assert.Equal("5000", (string)check["code"]);
+        }
+
+        [Fact]
         public async Task GetLogoAnswersTheLogoRow()
         {
             await AppFixture.Execute("UPDATE variable SET system_value = 'test-logo.png' WHERE system_type = 'logo'");

@@ -131,7 +131,7 @@ namespace FrontendWebApi.ApiControllers
                 };
 
                 // An exp of 0 means no exp claim was found, which is taken as an invalid token;
-                // the reply code stays "0000" either way.
+                // the reply code is then "5000" (無效的JWT).
                 if (myUser.exp == 0)
                 {
                     jwt_str = "Jwt Token不合法";
@@ -145,14 +145,13 @@ namespace FrontendWebApi.ApiControllers
                     HttpContext.Session.SetString("MyApiAccount", eDFunction.AESEncrypt(myUser.account));
                 }
 
-                errorCode.Code = "0000"; // 成功
+                errorCode.Code = jwtlife ? "0000" : "5000"; // 成功 / 無效的JWT
             }
             catch (Exception e)
             {
                 errorCode.Code = "9999"; // 內部錯誤
-                // If myUser was never assigned, this line itself throws a NullReferenceException
-                // inside the catch.
-                string user = JsonSerializer.Serialize(myUser.account);
+                // myUser is still null if the exception came before it was assigned.
+                string user = JsonSerializer.Serialize(myUser?.account);
                 logger.LogError("【Login/Index - 登入資訊】" + user);
                 logger.LogError("【Login/Index】" + e.Message);
 
