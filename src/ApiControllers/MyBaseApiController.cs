@@ -125,10 +125,10 @@ namespace FrontendWebApi.ApiControllers
             }
             else
             {
-                // Renews when exp falls within 10 minutes of the local clock shifted back 8 hours.
-                // Example: shifted clock 1,000,000 s, exp 1,000,500: 500 ≤ 600, so a new token is
+                // Renews when exp falls within 10 minutes of the current UTC epoch seconds.
+                // Example: now 1,000,000 s, exp 1,000,500: 500 ≤ 600, so a new token is
                 // issued. Otherwise jwt_str stays null.
-                if ((double)myUser.exp <= (DateTime.Now.AddHours(-8).AddMinutes(10) - new DateTime(1970, 1, 1)).TotalSeconds)
+                if (myUser.exp <= DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeSeconds())
                 {
                     //產生jwt token
                     jwtlife = true;
