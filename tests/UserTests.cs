@@ -208,5 +208,21 @@ namespace FrontendWebApi.Tests
                 await AppFixture.Execute("UPDATE userinfo SET deleted = 0 WHERE userinfo_guid IN @kept", new { kept });
             }
         }
+
+        [Fact]
+        public async Task SyncUserThatFailsPartWayLeavesTheAccountsAsTheyWere()
+        {
+            var kept = await AppFixture.Query<string>("SELECT userinfo_guid FROM userinfo WHERE deleted = 0");
+            try
+            {
+                var sync = await app.Post("User/SyncUser", new[] { new { Account = new string('a', 300) } });
+                Assert.Equal("9999", (string)sync["code"]);
+                Assert.Equal(kept.OrderBy(g => g), (await AppFixture.Query<string>("SELECT userinfo_guid FROM userinfo WHERE deleted = 0")).OrderBy(g => g));
+            }
+            finally
+            {
+                await AppFixture.Execute("UPDATE userinfo SET deleted = 0 WHERE userinfo_guid IN @kept", new { kept });
+            }
+        }
     }
 }

@@ -1101,6 +1101,8 @@ namespace FrontendWebApi.ApiControllers
 
             try
             {
+                // 全部停用與逐筆恢復/新增在同一個交易中，中途失敗時帳號維持原狀
+                using var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
                 await backendRepository.ExecuteSql("update userinfo set deleted = 1 where deleted = 0");
                 if (post != null && post.Count > 0)
                 {
@@ -1128,6 +1130,7 @@ namespace FrontendWebApi.ApiControllers
                         }
                     }
                 }
+                scope.Complete();
                 apiResult.Code = "0000";             
                 apiResult.Data = "同步成功";
             }
