@@ -28,7 +28,7 @@ namespace FrontendWebApi.Tests
                 INSERT INTO main_system (main_system_guid, main_system_tag, full_name) VALUES (@Main, CONCAT('M', @Main), '機電');
                 INSERT INTO sub_system (sub_system_guid, main_system_guid, sub_system_tag, full_name) VALUES (@Sub, @Main, CONCAT('S', @Sub), '泵浦');
                 INSERT INTO device (device_guid, building_guid, main_system_guid, sub_system_guid, floor_guid, device_number, full_name,
-                    device_system_tag, device_name_tag, device_serial_tag) VALUES (@Device, @Building, @Main, @Sub, @Floor, @Number, CONCAT('設備 ', @Number), @sys, @name, '001');
+                    device_building_tag, device_system_tag, device_name_tag, device_serial_tag) VALUES (@Device, @Building, @Main, @Sub, @Floor, @Number, CONCAT('設備 ', @Number), @Tag, @sys, @name, '001');
                 INSERT INTO auth_page (AuthCode, building_guid, ShowView) VALUES (@Sub, @Building, @Sub);
                 INSERT INTO role_auth (role_guid, AuthCode) VALUES (@role, @Sub);",
                 new { s.Building, s.Tag, s.Floor, s.Main, s.Sub, s.Device, s.Number, sys = parts[2], name = parts[3], role = AdminRole });

@@ -129,7 +129,7 @@ namespace FrontendWebApi.Tests
                 SELECT LAST_INSERT_ID()", new { main })).Single();
             var subId = (await AppFixture.Query<int>(@"INSERT INTO variable (system_type, system_key, system_value, system_parent_id, system_priority) VALUES ('device_system_category_layer3', @sub, @sub, @mainId, 1);
                 SELECT LAST_INSERT_ID()", new { sub, mainId })).Single();
-            await AppFixture.Execute("INSERT INTO device (device_guid, device_number, full_name, device_serial_tag, device_system_tag, device_name_tag) VALUES (UUID(), @sub, @sub, @sub, @main, @sub)", new { main, sub });
+            await AppFixture.Execute("INSERT INTO device (device_guid, device_number, full_name, device_serial_tag, device_building_tag, device_system_tag, device_name_tag) VALUES (UUID(), @sub, @sub, @sub, @tag, @main, @sub)", new { tag, main, sub });
             await AppFixture.Execute("INSERT INTO auth_page (AuthCode, AuthType, MainName, SubName, building_tag, ShowView) VALUES (@code, 1, @main, @sub, @tag, @subId)", new { code, main, sub, tag, subId = subId.ToString() });
             var role = await NewRole(Unique("R"));
             Assert.Equal("0000", (string)(await app.Post("User/SaveRoleAuth", new { SelectedRoleId = role, SaveCheckAuth = new[] { code } }))["code"]);

@@ -232,10 +232,10 @@ namespace FrontendWebApi.ApiControllers
                         join variable v2 on b.ShowView = v2.id and v2.system_type = @sub_system_type
                         join variable v1 on v1.id = v2.system_parent_id and v1.system_type = @main_system_type
                         join device d on v1.system_value = d.device_system_tag and v2.system_value = d.device_name_tag and d.deleted = 0
-                        where c.account = @account
+                        where c.account = @account and b.building_tag = @building_tag and d.device_building_tag = b.building_tag
                         order by v1.system_priority, v2.system_priority";
 
-                var dbsub = await frontendRepository.GetAllAsync<HistoryDBMainSub>(main_system_sql, new { account = myUser.account, sub_system_type= sub_system_type, main_system_type = main_system_type });
+                var dbsub = await frontendRepository.GetAllAsync<HistoryDBMainSub>(main_system_sql, new { account = myUser.account, sub_system_type= sub_system_type, main_system_type = main_system_type, hf.building_tag });
 
                 var build_sql = $@"select distinct d.building_guid,d.full_name,d.priority from role_auth a
                         join auth_page b on a.AuthCode = b.AuthCode

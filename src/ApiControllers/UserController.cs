@@ -1030,7 +1030,7 @@ namespace FrontendWebApi.ApiControllers
                         join variable v2 on b.ShowView = v2.id and v2.system_type = @sub_system_type
                         join variable v1 on v1.id = v2.system_parent_id and v1.system_type = @main_system_type
                         join device d on v1.system_value = d.device_system_tag and v2.system_value = d.device_name_tag and d.deleted = 0
-                        where c.account = @account and b.building_tag = @building_tag
+                        where c.account = @account and b.building_tag = @building_tag and d.device_building_tag = b.building_tag
                         order by v1.system_priority, v2.system_priority",
                     new { account = myUser.account, sub_system_type = sub_system_type, main_system_type = main_system_type, building_tag = hf.building_tag }
                     );

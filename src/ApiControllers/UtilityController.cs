@@ -92,8 +92,8 @@ namespace FrontendWebApi.ApiControllers
             {
 
                 // Main and sub systems come only from pages of this building granted to the user's
-                // role and only where at least one non-deleted device matches both tags, so a sub
-                // system with no devices is never listed.
+                // role and only where at least one non-deleted device of the building matches both
+                // tags, so a sub system with no devices there is never listed.
                 const string sql = @"select distinct v1.system_key main_name, v1.system_value main_system_tag, v2.system_key sub_name, v2.system_value sub_system_tag, v1.system_priority, v2.system_priority,
                                        d.device_number, d.full_name as device_full_name, d.device_serial_tag
                         from role_auth a
@@ -102,7 +102,7 @@ namespace FrontendWebApi.ApiControllers
                         join variable v2 on b.ShowView = v2.id and v2.system_type = @sub_system_type
                         join variable v1 on v1.id = v2.system_parent_id and v1.system_type = @main_system_type
                         join device d on v1.system_value = d.device_system_tag and v2.system_value = d.device_name_tag and d.deleted = 0
-                        where c.account = @account and b.building_tag = @building_tag
+                        where c.account = @account and b.building_tag = @building_tag and d.device_building_tag = b.building_tag
                         order by v1.system_priority, v2.system_priority";
 
                 List<HistoryDBMainSub> dbsub = await this.frontendRepository.GetAllAsync<HistoryDBMainSub>(sql, new
