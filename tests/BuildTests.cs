@@ -241,6 +241,7 @@ namespace FrontendWebApi.Tests
 
             var role = await app.PostForm("api/Device/GetHaveChangeNameRole", Form("Account", "admin", "Building_guid", w.B));
             Assert.True((bool)role["data"]);
+            Assert.True((bool)(await app.PostForm("api/Device/GetHaveChangeNameRole", Form("Account", "nobody", "Building_guid", w.B)))["data"]);
             var other = await app.PostForm("api/Device/GetHaveChangeNameRole", Form("Account", "admin", "Building_guid", NewGuid()));
             Assert.False((bool)other["data"]);
 

@@ -799,7 +799,7 @@ namespace FrontendWebApi.ApiControllers
                             and p.building_guid = @building_guid";
                 string res = await backendRepository.GetOneAsync<string>(sql, new
                 {
-                    account = role.Account,
+                    account = myUser.account,
                     building_guid = role.Building_guid
                 });
                 if (res == null)
