@@ -87,7 +87,7 @@ namespace FrontendWebApi.Tests
             var building = await app.PostForm("api/GetDefaultBuilding", Form("ip_address", w.BTag, "ip_port", "8080"));
             Assert.Equal(w.B, (string)building["data"]["building_guid"]);
 
-            var menu = await app.PostForm("api/GetMenu?account=admin", Form());
+            var menu = await app.PostForm("api/GetMenu?account=nobody", Form()); // the signed-in admin's menu, whatever account is sent
             var main = Find(menu["data"], "building_guid", w.B)["main_system"].Single();
             Assert.Equal(("電力", "E"), ((string)main["full_name"], (string)main["code"]));
             var sub = main["sub_system"].Single();

@@ -170,7 +170,7 @@ namespace FrontendWebApi.ApiControllers
 			        where ap.AuthType = 1
                 ) shower on shower.building_guid = me.building_guid and shower.ShowView = me.sub_system_guid
                 order by b.priority, ma.priority,sub.priority, sub.created_at DESC";
-                var BuildMenuSqlResult = await backendRepository.GetAllAsync<BuildMenuSql>(sql_Building, new { Account = account });
+                var BuildMenuSqlResult = await backendRepository.GetAllAsync<BuildMenuSql>(sql_Building, new { Account = myUser.account });
 
 
                 //撈樓層
@@ -183,7 +183,7 @@ namespace FrontendWebApi.ApiControllers
                     left join role_auth ra on ra.AuthCode = ap.AuthCode
                     right join userinfo ui on ui.role_guid = ra.role_guid
                     where SUBSTRING(ap.AuthCode,1,1) = 'C' and ui.account = @Account
-                    ", new { Account = account });
+                    ", new { Account = myUser.account });
 
                 var BuildMenuGroupBy = BuildMenuSqlResult.GroupBy(a => a.building_guid).ToList();
                 var buildMenuModelResult = new List<Building>();
