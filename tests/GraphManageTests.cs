@@ -69,24 +69,30 @@ namespace FrontendWebApi.Tests
             Assert.Equal("0002", (string)(await app.Post("GraphManage/GraManRead", new { id }))["code"]);
         }
 
-        [Fact]
-        public async Task SavedNamesTakeTheLastExtension()
+        /// <summary>Saves a drawing with one file of that name in a new layer: the reply's code and the layer's list.</summary>
+        private async Task<(string code, JToken listed)> SaveInNewLayer(string fileName)
         {
             var u = Guid.NewGuid().ToString("N")[..8];
             var layer = await Layer("圖層" + u);
-            var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "平面圖", ["layer_id"] = layer.ToString(), ["oriOrgName"] = "plan.v2.dwg", ["donOrgName"] = "null" };
-            Assert.Equal("0000", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "plan.v2.dwg", new byte[] { 1 }))))["code"]);
-            Assert.EndsWith(".dwg", (string)Assert.Single((await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"])["oriSavName"]);
+            var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "平面圖", ["layer_id"] = layer.ToString(), ["oriOrgName"] = fileName, ["donOrgName"] = "null" };
+            var code = (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", fileName, new byte[] { 1 }))))["code"];
+            return (code, (await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"]);
+        }
+
+        [Fact]
+        public async Task SavedNamesTakeTheLastExtension()
+        {
+            var (code, listed) = await SaveInNewLayer("plan.v2.dwg");
+            Assert.Equal("0000", code);
+            Assert.EndsWith(".dwg", (string)Assert.Single(listed)["oriSavName"]);
         }
 
         [Fact]
         public async Task UploadsOfOtherFileTypesAreRefused()
         {
-            var u = Guid.NewGuid().ToString("N")[..8];
-            var layer = await Layer("圖層" + u);
-            var fields = new Dictionary<string, string> { ["code"] = "G-" + u, ["name"] = "頁面", ["layer_id"] = layer.ToString(), ["oriOrgName"] = "page.html", ["donOrgName"] = "null" };
-            Assert.Equal("0002", (string)(await app.Send("GraphManage/SaveGraMan", Multipart(fields, ("oriFile", "page.html", new byte[] { 1 }))))["code"]);
-            Assert.Empty((await app.Post("GraphManage/GraManList", new { layer_id = layer }))["data"]);
+            var (code, listed) = await SaveInNewLayer("page.html");
+            Assert.Equal("0002", code);
+            Assert.Empty(listed);
         }
 
         [Fact]
